@@ -187,7 +187,8 @@ internal static class LeashItem
         shared.m_blockAdrenaline = 0;
         shared.m_perfectBlockAdrenaline = 0;
 
-        ReplaceModels(item.ItemPrefab);
+        GameObject model = ReplaceModels(item.ItemPrefab);
+        ModelIcon.Export(model, Quaternion.identity, "inventory_icon_leine_256");
         ItemManager.Instance.AddItem(item);
 
         s_recipe = item.Recipe?.Recipe;

@@ -38,6 +38,8 @@ namespace LeashMe
             PackSaddleItem.Register();
             PackSaddleCrate.Register();
             HitchingPostPiece.Register();
+            StandPoseCommand.Register();
+            MaterialTestCommand.Register();
 
             Harmony harmony = new Harmony(PluginGUID);
             // Applies every patch class found in this assembly, including the nested classes

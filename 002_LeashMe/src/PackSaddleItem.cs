@@ -90,7 +90,8 @@ internal static class PackSaddleItem
         // Max quality 1 means the item cannot be upgraded, so the fixed resource list is the only
         // cost.
         item.ItemDrop.m_itemData.m_shared.m_maxQuality = 1;
-        ReplaceModel(item.ItemPrefab);
+        GameObject model = ReplaceModel(item.ItemPrefab);
+        ModelIcon.Export(model, Quaternion.identity, "inventory_icon_packsaddle_256");
         ItemManager.Instance.AddItem(item);
         Prefab = item.ItemPrefab;
     }

@@ -24,4 +24,14 @@ internal static class TamePinNames
         ["$enemy_moose"] = new[] { "Moose", "Elche" },
         ["$enemy_moosecalf"] = new[] { "Moose Calves", "Elchkälber" },
     };
+
+    /// <summary>
+    /// The count with the token's plural in the language (German takes the second name, any other
+    /// language the first); a token without a plural takes the localised name.
+    /// </summary>
+    public static string GroupLabel(int count, string token, string language, string localizedName)
+    {
+        string name = Plurals.TryGetValue(token, out string[] names) ? names[language == "German" ? 1 : 0] : localizedName;
+        return count + " " + name;
+    }
 }

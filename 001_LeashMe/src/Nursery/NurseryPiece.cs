@@ -91,6 +91,7 @@ namespace LeashMe.Nursery
                 Jotunn.Logger.LogError($"{BasePrefabName} or {FloorPrefabName} visuals not found; nursery not added.");
                 return;
             }
+            ModelIcon.Export(piece.PiecePrefab, Quaternion.Euler(IconTilt, IconYaw, 0f), IconName);
             AddContainer(piece.PiecePrefab, chestSetup);
             piece.PiecePrefab.AddComponent<NurseryFoodVisual>();
             piece.PiecePrefab.AddComponent<NurseryStation>();

@@ -35,6 +35,7 @@ namespace LeashMe.Nursery
             // and description resolve when the piece is created.
             AddTranslations();
             NurseryPiece.Register();
+            TameYoungCommand.Register();
             // Every Harmony patch class in this assembly is applied, not only
             // NurseryContainerPatches. That type serves only to locate the assembly.
             new HarmonyLib.Harmony(PluginGUID).PatchAll(typeof(NurseryContainerPatches).Assembly);

@@ -1,0 +1,41 @@
+// Stand-in for the game (Valheim): the on-screen messages (printed and kept) and the HUD.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType
+    {
+        TopLeft = 1,
+        Center = 2
+    }
+
+    public static MessageHud instance;
+
+    public readonly List<string> m_messages = new List<string>();
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    {
+        text = Localization.instance.Localize(text);
+        m_messages.Add(text);
+        System.Console.Out.WriteLine("[HUD] " + text);
+    }
+}
+
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    /// <summary>No radial menu exists in this world.</summary>
+    public static bool InRadial() => false;
+}

@@ -1,0 +1,100 @@
+// Stand-in for the game (Valheim): the item, recipe and status effect database.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    [System.NonSerialized] public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
+
+    private void Awake()
+    {
+        instance = this;
+        UpdateRegisters();
+    }
+
+    public void UpdateRegisters()
+    {
+        m_itemByHash.Clear();
+        foreach (GameObject item in m_items)
+        {
+            if (item)
+            {
+                m_itemByHash[item.name.GetStableHashCode()] = item;
+            }
+        }
+    }
+
+    public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
+
+    public GameObject GetItemPrefab(int hash)
+    {
+        if (m_itemByHash.TryGetValue(hash, out GameObject item) && item)
+        {
+            return item;
+        }
+        // An item added straight to m_items is found by its name and remembered.
+        foreach (GameObject candidate in m_items)
+        {
+            if (candidate && candidate.name.GetStableHashCode() == hash)
+            {
+                m_itemByHash[hash] = candidate;
+                return candidate;
+            }
+        }
+        return null;
+    }
+
+    public Recipe GetRecipe(ItemDrop.ItemData item)
+    {
+        foreach (Recipe recipe in m_recipes)
+        {
+            if (recipe && recipe.m_item && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
+            {
+                return recipe;
+            }
+        }
+        return null;
+    }
+
+    public StatusEffect GetStatusEffect(int nameHash)
+    {
+        foreach (StatusEffect effect in m_StatusEffects)
+        {
+            if (effect && effect.name.GetStableHashCode() == nameHash)
+            {
+                return effect;
+            }
+        }
+        return null;
+    }
+}
+
+public class Recipe : ScriptableObject
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public bool m_enabled = true;
+    public CraftingStation m_craftingStation;
+    public CraftingStation m_repairStation;
+    public int m_minStationLevel = 1;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+}
+
+public class StatusEffect : ScriptableObject
+{
+    public string m_name = "";
+    public Sprite m_icon;
+    public float m_ttl;
+    public EffectList m_startEffects = new EffectList();
+    public EffectList m_stopEffects = new EffectList();
+}
+
+/// <summary>The harpoon's pull; its start effect holds the rope line.</summary>
+public class SE_Harpooned : StatusEffect
+{
+}

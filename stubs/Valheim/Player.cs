@@ -1,0 +1,198 @@
+// Stand-in for the game (Valheim): the player. SetControls takes the move direction; a dodge moves a
+// short way; a teleport lasts three seconds and puts the player at the target after two; messages go
+// to the MessageHud; a dead player stays in the world, dead.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+    public static readonly List<Player> s_players = new List<Player>();
+
+    public float m_dodgeTime = 0.5f;
+    public float m_dodgeSpeed = 6f;
+    public float m_teleportLandTime = 2f;
+    public float m_teleportDuration = 3f;
+    [System.NonSerialized] public string m_playerName = "";
+    [System.NonSerialized] public long m_playerID;
+    [System.NonSerialized] public CraftingStation m_currentStation;
+    [System.NonSerialized] public Vector3 m_queuedDodgeDir;
+    [System.NonSerialized] public float m_dodgeTimer;
+    [System.NonSerialized] public bool m_teleporting;
+    [System.NonSerialized] public float m_teleportTimer;
+    [System.NonSerialized] public Vector3 m_teleportFromPos;
+    [System.NonSerialized] public Vector3 m_teleportTargetPos;
+    [System.NonSerialized] public Quaternion m_teleportTargetRot;
+    [System.NonSerialized] public bool m_distantTeleport;
+    [System.NonSerialized] public bool m_teleportLanded;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        m_faction = Faction.Players;
+        s_players.Add(this);
+        if (m_nview && m_nview.IsValid())
+        {
+            m_playerName = m_nview.GetZDO().GetString(ZDOVars.s_playerName);
+            m_playerID = m_nview.GetZDO().GetLong(ZDOVars.s_playerID);
+        }
+    }
+
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+        if (m_localPlayer == this)
+        {
+            m_localPlayer = null;
+        }
+    }
+
+    public static List<Player> GetAllPlayers() => s_players;
+
+    /// <summary>Makes this the local player, named and identified by the game's profile.</summary>
+    public void SetLocalPlayer()
+    {
+        m_localPlayer = this;
+        PlayerProfile profile = Game.instance ? Game.instance.GetPlayerProfile() : null;
+        if (profile != null)
+        {
+            SetPlayerID(profile.GetPlayerID(), profile.GetName());
+        }
+    }
+
+    public void SetPlayerID(long playerID, string name)
+    {
+        m_playerID = playerID;
+        m_playerName = name;
+        if (m_nview && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID);
+            m_nview.GetZDO().Set(ZDOVars.s_playerName, name);
+        }
+    }
+
+    public string GetPlayerName() => m_playerName;
+    public long GetPlayerID() => m_playerID;
+
+    protected override void Update()
+    {
+        if (m_nview && m_nview.IsOwner())
+        {
+            float dt = Time.deltaTime;
+            if (this == m_localPlayer && TakeInput() && ZInput.GetButtonDown("Hide"))
+            {
+                if (m_leftItem != null || m_rightItem != null)
+                {
+                    HideHandItems();
+                }
+                else
+                {
+                    ShowHandItems();
+                }
+            }
+            UpdateTeleport(dt);
+            UpdateDodge(dt);
+        }
+        base.Update();
+    }
+
+    // Patched by name ("SetControls"): one overload.
+    public void SetControls(Vector3 movedir, bool run = false)
+    {
+        m_moveDir = movedir;
+        m_run = run;
+    }
+
+    // Patched by name (nameof(Dodge)): one overload.
+    public void Dodge(Vector3 dodgeDir)
+    {
+        if (InDodge() || IsDead() || dodgeDir.sqrMagnitude < 0.0001f)
+        {
+            return;
+        }
+        m_queuedDodgeDir = dodgeDir.normalized;
+        m_dodgeTimer = m_dodgeTime;
+    }
+
+    private void UpdateDodge(float dt)
+    {
+        if (m_dodgeTimer <= 0f)
+        {
+            return;
+        }
+        m_dodgeTimer -= dt;
+        transform.position += m_queuedDodgeDir * (m_dodgeSpeed * dt);
+    }
+
+    public override bool InDodge() => m_dodgeTimer > 0f;
+
+    // Patched by name (nameof(TeleportTo)): one overload.
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (IsTeleporting())
+        {
+            return false;
+        }
+        m_teleporting = true;
+        m_teleportTimer = 0f;
+        m_teleportLanded = false;
+        m_teleportFromPos = transform.position;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
+        m_distantTeleport = distantTeleport;
+        return true;
+    }
+
+    // Patched by name (nameof(UpdateTeleport)): one overload.
+    public void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting)
+        {
+            return;
+        }
+        m_teleportTimer += dt;
+        if (!m_teleportLanded && m_teleportTimer > m_teleportLandTime && ZNetScene.instance.IsAreaReady(m_teleportTargetPos))
+        {
+            m_teleportLanded = true;
+            m_moveDir = Vector3.zero;
+            transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
+            if (m_body)
+            {
+                m_body.position = m_teleportTargetPos;
+                m_body.linearVelocity = Vector3.zero;
+            }
+        }
+        if (m_teleportLanded && m_teleportTimer > m_teleportDuration)
+        {
+            m_teleporting = false;
+        }
+    }
+
+    public bool IsTeleporting() => m_teleporting;
+
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+
+    // No menu or chat window exists here, so the player always takes input.
+    public bool TakeInput() => true;
+
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer && MessageHud.instance)
+        {
+            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        }
+    }
+
+    protected override void OnDeath()
+    {
+        m_dead = true;
+        m_moveDir = Vector3.zero;
+        if (m_nview && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_dead, true);
+        }
+        m_deathEffects.Create(transform.position, transform.rotation);
+        m_onDeath?.Invoke();
+    }
+}
