@@ -5,6 +5,7 @@ using System.Linq;
 using HarmonyLib;
 using Jotunn.Entities;
 using UnityEngine;
+using UnityEngine.StandIn;
 using Object = UnityEngine.Object;
 
 namespace Jotunn.Managers
@@ -53,13 +54,13 @@ namespace Jotunn.Managers
                 return prefab;
             prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
             if (!prefab && ObjectDB.instance)
-                prefab = ObjectDB.instance.m_items.FirstOrDefault(item => item && item.name == name);
+                prefab = ObjectDB.instance.GetItemPrefab(name);
             return prefab;
         }
 
         /// <summary>
-        /// A copy of the prefab <paramref name="baseName"/> named <paramref name="name"/>, kept below an
-        /// inactive holder, so that none of its scripts wake up while it is a prefab.
+        /// A copy of the prefab <paramref name="baseName"/> named <paramref name="name"/>, kept below a
+        /// holder that is a prefab asset (not in the scene), so that none of its scripts wake up.
         /// </summary>
         public GameObject CreateClonedPrefab(string name, string baseName)
         {
@@ -67,10 +68,7 @@ namespace Jotunn.Managers
             if (!source)
                 return null;
             if (!m_holder)
-            {
-                m_holder = new GameObject("Jotunn_Prefabs");
-                m_holder.SetActive(false);
-            }
+                m_holder = Engine.NewPrefab("Jotunn_Prefabs");
             GameObject clone = Object.Instantiate(source, m_holder.transform, false);
             clone.name = name;
             return clone;
@@ -87,11 +85,8 @@ namespace Jotunn.Managers
 
         private static void AddToScene(GameObject prefab)
         {
-            ZNetScene scene = ZNetScene.instance;
-            if (!scene || scene.m_prefabs.Contains(prefab))
-                return;
-            scene.m_prefabs.Add(prefab);
-            scene.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+            if (ZNetScene.instance)
+                ZNetScene.instance.AddPrefab(prefab);
         }
     }
 
