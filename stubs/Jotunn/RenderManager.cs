@@ -22,11 +22,8 @@ namespace Jotunn.Managers
             public float ParticleSimulationTime { get; set; }
         }
 
-        /// <summary>
-        /// The bounds of the target's shown meshes, turned by the rotation and seen from the front
-        /// (orthographic, x right, y up), drawn as an opaque grey rectangle filling 90 % of the larger
-        /// side of a transparent texture of the asked size.
-        /// </summary>
+        // The bounds of the target's shown meshes, turned by the rotation and seen from the front (x right,
+        // y up), drawn as an opaque grey rectangle filling 90 % of a transparent texture of the asked size.
         public Sprite Render(RenderRequest renderRequest)
         {
             GameObject target = renderRequest.Target;

@@ -110,7 +110,7 @@ namespace UnityEngine.StandIn
             for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || f.IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute))) continue;
+                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute))) continue;
                     bool engine = t.Assembly == Engine;
                     if (!engine && !f.IsPublic && !f.IsDefined(typeof(SerializeField))) continue;
                     if (!engine && !Serializable(f.FieldType, 0)) continue;

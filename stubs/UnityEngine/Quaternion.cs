@@ -46,7 +46,7 @@ namespace UnityEngine
         {
             degrees %= 360f;
             if (degrees < 0f) degrees += 360f;
-            return degrees >= 359.9999f ? 0f : degrees;
+            return degrees >= 359.9999f ? 0f : degrees + 0f; // + 0 turns -0 into 0
         }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);

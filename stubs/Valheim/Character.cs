@@ -1,5 +1,5 @@
 // Stand-in for the game (Valheim): a living creature or player. Tamed state, level and health live in
-// its ZDO; each frame its owner moves it by m_moveDir over the ground; at no health it dies, calling
+// its ZDO; each physics step its owner moves it by m_moveDir over the ground; at no health it dies, calling
 // m_onDeath.
 using System.Collections.Generic;
 using UnityEngine;
@@ -23,7 +23,6 @@ public class Character : MonoBehaviour, Hoverable
     public float m_runSpeed = 6f;
     public float m_turnSpeed = 300f;
     public Transform m_head;
-    public EffectList m_deathEffects = new EffectList();
     [System.NonSerialized] public System.Action m_onDeath;
     [System.NonSerialized] public ZNetView m_nview;
     [System.NonSerialized] public Rigidbody m_body;
@@ -51,7 +50,8 @@ public class Character : MonoBehaviour, Hoverable
         s_characters.Remove(this);
     }
 
-    protected virtual void Update()
+    // Physics step: runs before every Update of the frame, so a position set in an Update stands.
+    private void FixedUpdate()
     {
         if (m_nview && m_nview.IsOwner() && !IsDead())
         {
@@ -131,13 +131,16 @@ public class Character : MonoBehaviour, Hoverable
 
     public void Damage(float damage) => SetHealth(GetHealth() - damage);
 
-    protected virtual void OnDeath()
+    // A dead player stays in the world; other characters are removed.
+    private void OnDeath()
     {
         m_dead = true;
         m_moveDir = Vector3.zero;
-        m_deathEffects.Create(transform.position, transform.rotation);
         m_onDeath?.Invoke();
-        ZNetScene.instance.Destroy(gameObject);
+        if (!(this is Player))
+        {
+            ZNetScene.instance.Destroy(gameObject);
+        }
     }
 
     public bool IsDead() => m_dead;
@@ -158,8 +161,6 @@ public class Character : MonoBehaviour, Hoverable
         BoxCollider box = GetComponent<BoxCollider>();
         return box ? transform.TransformPoint(box.center) : transform.position + Vector3.up;
     }
-
-    public Vector3 GetHeadPoint() => m_head ? m_head.position : GetCenterPoint();
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {

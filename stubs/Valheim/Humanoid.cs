@@ -13,7 +13,6 @@ public class Humanoid : Character
     [System.NonSerialized] public Inventory m_inventory;
     [System.NonSerialized] public ItemDrop.ItemData m_leftItem;
     [System.NonSerialized] public ItemDrop.ItemData m_rightItem;
-    [System.NonSerialized] public ItemDrop.ItemData m_utilityItem;
     [System.NonSerialized] public ItemDrop.ItemData m_hiddenLeftItem;
     [System.NonSerialized] public ItemDrop.ItemData m_hiddenRightItem;
     [System.NonSerialized] public ItemDrop.ItemData.AnimationState m_animationState;
@@ -34,7 +33,7 @@ public class Humanoid : Character
     // An item that left the inventory cannot stay in a hand.
     private void OnInventoryChanged()
     {
-        foreach (ItemDrop.ItemData item in new[] { m_leftItem, m_rightItem, m_utilityItem, m_hiddenLeftItem, m_hiddenRightItem })
+        foreach (ItemDrop.ItemData item in new[] { m_leftItem, m_rightItem, m_hiddenLeftItem, m_hiddenRightItem })
         {
             if (item != null && !m_inventory.m_inventory.Contains(item))
             {
@@ -58,10 +57,6 @@ public class Humanoid : Character
                 UnequipItem(m_hiddenRightItem);
                 m_rightItem = item;
                 break;
-            case ItemDrop.ItemData.ItemType.Utility:
-                UnequipItem(m_utilityItem);
-                m_utilityItem = item;
-                break;
             default:
                 return false;
         }
@@ -78,7 +73,6 @@ public class Humanoid : Character
         }
         if (m_leftItem == item) m_leftItem = null;
         if (m_rightItem == item) m_rightItem = null;
-        if (m_utilityItem == item) m_utilityItem = null;
         if (m_hiddenLeftItem == item) m_hiddenLeftItem = null;
         if (m_hiddenRightItem == item) m_hiddenRightItem = null;
         item.m_equipped = false;
@@ -87,14 +81,11 @@ public class Humanoid : Character
 
     public void UnequipAllItems()
     {
-        foreach (ItemDrop.ItemData item in new[] { m_leftItem, m_rightItem, m_utilityItem, m_hiddenLeftItem, m_hiddenRightItem })
+        foreach (ItemDrop.ItemData item in new[] { m_leftItem, m_rightItem, m_hiddenLeftItem, m_hiddenRightItem })
         {
             UnequipItem(item);
         }
     }
-
-    public bool IsItemEquiped(ItemDrop.ItemData item) =>
-        item != null && (item == m_leftItem || item == m_rightItem || item == m_utilityItem || item == m_hiddenLeftItem || item == m_hiddenRightItem);
 
     // Patched by name (nameof(HideHandItems)): one overload. The hand items go to the back.
     public void HideHandItems(bool onlyRightHand = false, bool animation = true)

@@ -33,8 +33,6 @@ public class Minimap : MonoBehaviour
         public PinType m_type;
         public Sprite m_icon;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
     }
 
     [System.Serializable]
@@ -45,9 +43,6 @@ public class Minimap : MonoBehaviour
     }
 
     public List<SpriteData> m_icons = new List<SpriteData>();
-    public Image m_selectedIcon0;
-    public Image m_selectedIcon1;
-    public Image m_selectedIcon2;
     public Image m_selectedIcon3;
     public Image m_selectedIcon4;
     public Image m_selectedIconBoss;
@@ -65,22 +60,16 @@ public class Minimap : MonoBehaviour
     {
         instance = this;
         m_visibleIconTypes = new bool[System.Enum.GetValues(typeof(PinType)).Length];
-        for (int i = 0; i < m_visibleIconTypes.Length; i++)
-        {
-            m_visibleIconTypes[i] = true;
-        }
+        System.Array.Fill(m_visibleIconTypes, true);
     }
 
     // Patched by name ("Start"): one overload.
     private void Start()
     {
-        m_selectedIcons[PinType.Icon0] = m_selectedIcon0;
-        m_selectedIcons[PinType.Icon1] = m_selectedIcon1;
-        m_selectedIcons[PinType.Icon2] = m_selectedIcon2;
         m_selectedIcons[PinType.Icon3] = m_selectedIcon3;
         m_selectedIcons[PinType.Icon4] = m_selectedIcon4;
         m_selectedIcons[PinType.Boss] = m_selectedIconBoss;
-        SelectIcon(PinType.Icon0);
+        IconPressed(PinType.Icon3);
     }
 
     private void OnDestroy()
@@ -93,7 +82,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
-        PinData pin = new PinData { m_type = type, m_name = name, m_pos = pos, m_save = save, m_checked = isChecked, m_icon = GetSprite(type) };
+        PinData pin = new PinData { m_type = type, m_name = name, m_pos = pos, m_icon = GetSprite(type) };
         m_pins.Add(pin);
         m_pinUpdateRequired = true;
         return pin;
@@ -101,44 +90,23 @@ public class Minimap : MonoBehaviour
 
     public void RemovePin(PinData pin)
     {
-        if (m_pins.Remove(pin))
-        {
-            m_pinUpdateRequired = true;
-        }
+        m_pinUpdateRequired |= m_pins.Remove(pin);
     }
 
     // Patched by name (nameof(GetSprite)): one overload.
-    public Sprite GetSprite(PinType type)
-    {
-        foreach (SpriteData data in m_icons)
-        {
-            if (data.m_name == type)
-            {
-                return data.m_icon;
-            }
-        }
-        return null;
-    }
+    public Sprite GetSprite(PinType type) => m_icons.Find(data => data.m_name == type)?.m_icon;
 
-    /// <summary>A click on an icon button selects that pin type for new pins.</summary>
+    // A click on an icon button selects that pin type for new pins and highlights its button.
     public void IconPressed(PinType type)
-    {
-        SelectIcon(type);
-    }
-
-    public void SelectIcon(PinType type)
     {
         m_selectedType = type;
         foreach (KeyValuePair<PinType, Image> selected in m_selectedIcons)
         {
-            if (selected.Value)
-            {
-                selected.Value.enabled = selected.Key == type;
-            }
+            selected.Value.enabled = selected.Key == type;
         }
     }
 
-    /// <summary>Shows or hides the pins of a type.</summary>
+    // Shows or hides the pins of a type.
     public void ToggleIconFilter(PinType type)
     {
         m_visibleIconTypes[(int)type] = !m_visibleIconTypes[(int)type];
@@ -146,7 +114,7 @@ public class Minimap : MonoBehaviour
     }
 }
 
-/// <summary>Left, middle and right clicks on a UI element.</summary>
+// Left, middle and right clicks on a UI element.
 public class MouseClick : MonoBehaviour
 {
     public UnityEvent m_leftClick = new UnityEvent();

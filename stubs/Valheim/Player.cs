@@ -1,5 +1,5 @@
 // Stand-in for the game (Valheim): the player. SetControls takes the move direction; a dodge moves a
-// short way; a teleport lasts three seconds and puts the player at the target after two; messages go
+// short way; a teleport lasts three seconds, then puts the player at the target; messages go
 // to the MessageHud; a dead player stays in the world, dead.
 using System.Collections.Generic;
 using UnityEngine;
@@ -11,7 +11,6 @@ public class Player : Humanoid
 
     public float m_dodgeTime = 0.5f;
     public float m_dodgeSpeed = 6f;
-    public float m_teleportLandTime = 2f;
     public float m_teleportDuration = 3f;
     [System.NonSerialized] public string m_playerName = "";
     [System.NonSerialized] public long m_playerID;
@@ -20,11 +19,8 @@ public class Player : Humanoid
     [System.NonSerialized] public float m_dodgeTimer;
     [System.NonSerialized] public bool m_teleporting;
     [System.NonSerialized] public float m_teleportTimer;
-    [System.NonSerialized] public Vector3 m_teleportFromPos;
     [System.NonSerialized] public Vector3 m_teleportTargetPos;
     [System.NonSerialized] public Quaternion m_teleportTargetRot;
-    [System.NonSerialized] public bool m_distantTeleport;
-    [System.NonSerialized] public bool m_teleportLanded;
 
     protected override void Awake()
     {
@@ -75,7 +71,7 @@ public class Player : Humanoid
     public string GetPlayerName() => m_playerName;
     public long GetPlayerID() => m_playerID;
 
-    protected override void Update()
+    private void Update()
     {
         if (m_nview && m_nview.IsOwner())
         {
@@ -94,7 +90,6 @@ public class Player : Humanoid
             UpdateTeleport(dt);
             UpdateDodge(dt);
         }
-        base.Update();
     }
 
     // Patched by name ("SetControls"): one overload.
@@ -136,11 +131,8 @@ public class Player : Humanoid
         }
         m_teleporting = true;
         m_teleportTimer = 0f;
-        m_teleportLanded = false;
-        m_teleportFromPos = transform.position;
         m_teleportTargetPos = pos;
         m_teleportTargetRot = rot;
-        m_distantTeleport = distantTeleport;
         return true;
     }
 
@@ -152,9 +144,9 @@ public class Player : Humanoid
             return;
         }
         m_teleportTimer += dt;
-        if (!m_teleportLanded && m_teleportTimer > m_teleportLandTime && ZNetScene.instance.IsAreaReady(m_teleportTargetPos))
+        if (m_teleportTimer > m_teleportDuration && ZNetScene.instance.IsAreaReady(m_teleportTargetPos))
         {
-            m_teleportLanded = true;
+            m_teleporting = false;
             m_moveDir = Vector3.zero;
             transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
             if (m_body)
@@ -162,10 +154,6 @@ public class Player : Humanoid
                 m_body.position = m_teleportTargetPos;
                 m_body.linearVelocity = Vector3.zero;
             }
-        }
-        if (m_teleportLanded && m_teleportTimer > m_teleportDuration)
-        {
-            m_teleporting = false;
         }
     }
 
@@ -182,17 +170,5 @@ public class Player : Humanoid
         {
             MessageHud.instance.ShowMessage(type, msg, amount, icon);
         }
-    }
-
-    protected override void OnDeath()
-    {
-        m_dead = true;
-        m_moveDir = Vector3.zero;
-        if (m_nview && m_nview.IsValid())
-        {
-            m_nview.GetZDO().Set(ZDOVars.s_dead, true);
-        }
-        m_deathEffects.Create(transform.position, transform.rotation);
-        m_onDeath?.Invoke();
     }
 }

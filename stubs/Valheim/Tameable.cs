@@ -7,12 +7,10 @@ using UnityEngine;
 public class Tameable : MonoBehaviour, Interactable, Hoverable
 {
     public float m_fedDuration = 600f;
-    public bool m_commandable = true;
     public ItemDrop m_saddleItem;
     public Sadle m_saddle;
     public Vector3 m_dropSaddleOffset = new Vector3(0f, 1f, 0f);
     public float m_dropItemVel = 5f;
-    public EffectList m_petEffect = new EffectList();
     [System.NonSerialized] public ZNetView m_nview;
     [System.NonSerialized] public Character m_character;
     [System.NonSerialized] public MonsterAI m_monsterAI;
@@ -86,26 +84,20 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
             return text;
         }
         text += Localization.instance.Localize(" ( $hud_tame, " + GetStatusString() + " )");
-        return text + Localization.instance.Localize(m_commandable
-            ? "\n[<color=yellow><b>$KEY_Use</b></color>] $hud_pet / $hud_follow"
-            : "\n[<color=yellow><b>$KEY_Use</b></color>] $hud_pet");
+        return text + Localization.instance.Localize("\n[<color=yellow><b>$KEY_Use</b></color>] $hud_pet / $hud_follow");
     }
 
     public string GetHoverName() => GetName();
 
-    // Patched by name (nameof(Interact)): one overload. A tame is petted, and commanded when it takes commands.
+    // Patched by name (nameof(Interact)): one overload. A tame is petted and commanded.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (!m_nview || !m_nview.IsValid() || hold || alt || !IsTamed())
         {
             return false;
         }
-        m_petEffect.Create(transform.position, transform.rotation);
         user.Message(MessageHud.MessageType.Center, GetHoverName() + " $hud_tamelove");
-        if (m_commandable)
-        {
-            Command(user);
-        }
+        Command(user);
         return true;
     }
 

@@ -5,7 +5,6 @@ public static class ZDOVars
     public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_dead = "dead".GetStableHashCode();
     public static readonly int s_leftItem = "LeftItem".GetStableHashCode();
     public static readonly int s_rightItem = "RightItem".GetStableHashCode();
     public static readonly int s_leftBackItem = "LeftBackItem".GetStableHashCode();

@@ -95,6 +95,12 @@ namespace ValheimStandIn
             shared.m_animationState = ItemDrop.ItemData.AnimationState.Shield;
             shared.m_movementModifier = -0.05f;
             shared.m_blockStaminaModifier = 0.1f;
+            shared.m_eitrRegenModifier = shared.m_homeItemsStaminaModifier = shared.m_heatResistanceModifier = 0.05f;
+            shared.m_jumpStaminaModifier = shared.m_attackStaminaModifier = shared.m_dodgeStaminaModifier = 0.1f;
+            shared.m_swimStaminaModifier = shared.m_sneakStaminaModifier = shared.m_runStaminaModifier = 0.1f;
+            shared.m_setName = "woodshield";
+            shared.m_setSize = 2;
+            shared.m_equipStatusEffect = shared.m_setStatusEffect = ScriptableObject.CreateInstance<StatusEffect>();
             shared.m_blockPower = 10f;
             shared.m_blockPowerPerLevel = 5f;
             shared.m_deflectionForce = 20f;

@@ -50,28 +50,19 @@ namespace ValheimStandIn
             Box(Terrain, new Vector3(10000f, 10f, 10000f), new Vector3(0f, -5f, 0f));
         }
 
-        /// <summary>The map with the UI it reads: a panel of icon buttons (Icon0 to Icon4, each with a
-        /// "Selected" highlight), the boss button in its own panel, and the four player markers.</summary>
+        // The map with the UI it reads: a panel with the Icon3 and Icon4 buttons (each with a "Selected"
+        // highlight), the boss button in its own panel, and the four player markers.
         private static void BuildMinimap()
         {
             GameObject root = new GameObject("_Minimap", typeof(RectTransform));
             root.SetActive(false);
             Minimap map = root.AddComponent<Minimap>();
             const float step = 30f;
-            RectTransform panel = UI(root.transform, "IconPanel", new Vector2(300f, 0f), new Vector2(40f, 5f * step));
-            Image[] selected = new Image[5];
-            for (int i = 0; i < 5; i++)
-            {
-                selected[i] = IconButton(panel, "Icon" + i, new Vector2(0f, (2 - i) * step));
-                map.m_icons.Add(new Minimap.SpriteData { m_name = (Minimap.PinType)System.Enum.Parse(typeof(Minimap.PinType), "Icon" + i), m_icon = Icon() });
-            }
-            map.m_selectedIcon0 = selected[0];
-            map.m_selectedIcon1 = selected[1];
-            map.m_selectedIcon2 = selected[2];
-            map.m_selectedIcon3 = selected[3];
-            map.m_selectedIcon4 = selected[4];
-            RectTransform bossPanel = UI(root.transform, "BossPanel", new Vector2(300f, -3f * step - 10f), new Vector2(40f, step));
-            map.m_selectedIconBoss = IconButton(bossPanel, "IconBoss", Vector2.zero);
+            RectTransform panel = UI(root.transform, "IconPanel", new Vector2(300f, 0f), new Vector2(40f, 2f * step));
+            map.m_selectedIcon3 = IconButton(map, Minimap.PinType.Icon3, panel, new Vector2(0f, step / 2f));
+            map.m_selectedIcon4 = IconButton(map, Minimap.PinType.Icon4, panel, new Vector2(0f, -step / 2f));
+            RectTransform bossPanel = UI(root.transform, "BossPanel", new Vector2(300f, -2f * step), new Vector2(40f, step));
+            map.m_selectedIconBoss = IconButton(map, Minimap.PinType.Boss, bossPanel, Vector2.zero);
             map.m_smallMarker = Marker(root.transform, "small_player_marker");
             map.m_smallShipMarker = Marker(root.transform, "small_ship_marker");
             map.m_largeMarker = Marker(root.transform, "large_player_marker");
@@ -79,10 +70,12 @@ namespace ValheimStandIn
             root.SetActive(true);
         }
 
-        private static Image IconButton(RectTransform panel, string name, Vector2 position)
+        private static Image IconButton(Minimap map, Minimap.PinType type, RectTransform panel, Vector2 position)
         {
-            RectTransform button = UI(panel, name, position, new Vector2(28f, 28f));
-            button.gameObject.AddComponent<Image>().sprite = Icon();
+            RectTransform button = UI(panel, type.ToString(), position, new Vector2(28f, 28f));
+            Sprite icon = Icon();
+            button.gameObject.AddComponent<Image>().sprite = icon;
+            map.m_icons.Add(new Minimap.SpriteData { m_name = type, m_icon = icon });
             button.gameObject.AddComponent<Button>();
             button.gameObject.AddComponent<MouseClick>();
             Image highlight = UI(button, "Selected", Vector2.zero, new Vector2(30f, 30f)).gameObject.AddComponent<Image>();
