@@ -24,12 +24,12 @@ namespace LeashMe.Tests
 
         private static Tameable Tame(string prefab, Vector3 pos, bool tamed = true) => Spawn(prefab, pos, tamed).GetComponent<Tameable>();
 
-        /// <summary>A second player (not the local one) with a leash of the quality in hand.</summary>
-        private static Player Other(int quality = 3)
+        /// <summary>A second player (not the local one) with a leash in hand.</summary>
+        private static Player Other()
         {
             Player other = Spawn("Player", new Vector3(5f, 0f, 0f)).GetComponent<Player>();
             other.SetPlayerID(2L, "Other");
-            ItemDrop.ItemData leash = Item(LeashItem.PrefabName, quality);
+            ItemDrop.ItemData leash = Item(LeashItem.PrefabName, 3);
             other.GetInventory().AddItem(leash);
             other.EquipItem(leash);
             return other;
@@ -41,7 +41,7 @@ namespace LeashMe.Tests
             return Player.m_moveDir;
         }
 
-        private static void AssertDirection(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Angle(expected, actual) < 0.01f, actual.ToString());
+        private static void AssertDirection(Vector3 expected, Vector3 actual) => AssertNear(expected, actual.normalized);
 
         /// <summary>Keeps the player this far east of the tame for up to the time, until the leash is dropped.</summary>
         private static void KeepAway(Tameable tame, float distance, float seconds)

@@ -14,7 +14,7 @@ namespace LeashMe.Tests
         private static readonly Vector3 Center = new Vector3(0f, 0f, 20f);
         private readonly List<GameObject> m_spawned = new List<GameObject>();
 
-        public NurseryAnimalTests() { Host.Start(); UnityEngine.Random.InitState(int.Parse(Environment.GetEnvironmentVariable("NSEED") ?? "1") + Environment.TickCount % 1000); }
+        public NurseryAnimalTests() => Host.Start();
 
         public void Dispose()
         {

@@ -16,7 +16,7 @@ namespace LeashMe.Tests
         private const string OpenPrompt = "[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open $msg_stackall_hover";
         private readonly List<GameObject> m_spawned = new List<GameObject>();
 
-        public NurseryStationTests() { Host.Start(); UnityEngine.Random.InitState(int.Parse(Environment.GetEnvironmentVariable("NSEED") ?? "1") + Environment.TickCount % 1000); }
+        public NurseryStationTests() => Host.Start();
 
         public void Dispose()
         {

@@ -53,14 +53,16 @@ namespace LeashMe.Tests
         private static void CleanUp(params string[] prefabs)
         {
             RunUntilLanded();
+            Player.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
             Host.Frame();
             Remove(prefabs.Concat(new[] { "portal_wood", "portal_stone" }).SelectMany(Instances).ToArray());
             ItemDrop.ItemData leash = Player.m_leftItem;
             Player.UnequipItem(leash);
             Player.GetInventory().RemoveItem(leash);
-            Player.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
             Host.Frame();
-            Assert.Empty(Links());
+            List<LeashLink> links = new List<LeashLink>();
+            LocalLeash.GetLinks(links, false);
+            Assert.Empty(links);
         }
 
         /// <summary>J8: two leashed boars go through the wood portal, reappear at the target still leashed and land before the player.</summary>
@@ -196,7 +198,6 @@ namespace LeashMe.Tests
             {
                 Assert.True(Player.TeleportTo(Far, Quaternion.identity, true));
                 RunUntilLanded();
-                Host.Frame();
                 Assert.Equal(Far, Player.transform.position);
                 Assert.True(boar);
                 Assert.True(Vector3.Distance(boar.transform.position, Far) > 400f);
