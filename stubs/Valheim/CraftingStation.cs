@@ -20,6 +20,5 @@ public class CircleProjector : MonoBehaviour
 public class StationExtension : MonoBehaviour
 {
     public CraftingStation m_craftingStation;
-    public float m_maxStationDistance = 5f;
     public GameObject m_connectionPrefab;
 }

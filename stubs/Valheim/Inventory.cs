@@ -53,8 +53,6 @@ public class Inventory
     private static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
         a != b && a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_shared.m_maxStackSize > 1;
 
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
-
     public Vector2i FindEmptySlot()
     {
         for (int y = 0; y < m_height; y++)
@@ -296,12 +294,8 @@ public class InventoryGrid : MonoBehaviour
         m_elements.RemoveRange(count, m_elements.Count - count);
         for (int i = 0; i < count; i++)
         {
-            InventoryElement element = m_elements[i];
-            element.m_pos = new Vector2i(i % width, i / width);
-            ItemDrop.ItemData item = m_inventory.GetItemAt(element.m_pos.x, element.m_pos.y);
-            element.m_used = item != null;
-            element.m_icon = item?.GetIcon();
-            element.m_amount.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack.ToString() : "";
+            ItemDrop.ItemData item = m_inventory.GetItemAt(i % width, i / width);
+            m_elements[i].m_amount.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack.ToString() : "";
         }
     }
 
@@ -354,9 +348,6 @@ public class InventoryGrid : MonoBehaviour
 
 public class InventoryElement
 {
-    public Vector2i m_pos;
-    public bool m_used;
-    public Sprite m_icon;
     public ValheimStandIn.TextLabel m_amount = new ValheimStandIn.TextLabel();
 }
 

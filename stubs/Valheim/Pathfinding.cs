@@ -17,7 +17,6 @@ public class Pathfinding : MonoBehaviour
 
     public class AgentSettings
     {
-        public AgentType m_agentType;
         public NavMeshBuildSettings m_build;
         public int m_areaMask = NavMesh.AllAreas;
     }
@@ -33,7 +32,7 @@ public class Pathfinding : MonoBehaviour
     {
         if (!m_agentSettings.TryGetValue(agentType, out AgentSettings settings))
         {
-            settings = new AgentSettings { m_agentType = agentType };
+            settings = new AgentSettings();
             settings.m_build.agentTypeID = (int)agentType;
             m_agentSettings[agentType] = settings;
         }
