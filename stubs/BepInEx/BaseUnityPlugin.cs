@@ -4,7 +4,6 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    /// <summary>A plug-in: a script that the chainloader adds to its manager object.</summary>
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
     }
@@ -29,8 +28,7 @@ namespace BepInEx
     {
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2
+            HardDependency = 1
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)

@@ -11,15 +11,9 @@ namespace BepInEx.Bootstrap
     {
         public BepInPlugin Metadata;
         public BaseUnityPlugin Instance;
-        /// <summary>Position in the order of loading, from 0.</summary>
         public int LoadOrder;
     }
 
-    /// <summary>
-    /// Finds the plug-in classes of the assemblies, orders them so that each comes after the plug-ins
-    /// it depends on, and adds each as a component of one manager object (Awake runs then, Update every
-    /// frame). A plug-in whose hard dependency is missing is skipped and logged.
-    /// </summary>
     public static class Chainloader
     {
         public static readonly Dictionary<string, PluginInfo> PluginInfos = new Dictionary<string, PluginInfo>();

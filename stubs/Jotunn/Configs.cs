@@ -19,7 +19,6 @@ namespace Jotunn.Configs
     {
         public string Name { get; set; }
         public string Description { get; set; }
-        /// <summary>Name of the piece table, see <see cref="PieceTables"/>.</summary>
         public string PieceTable { get; set; }
         public string CraftingStation { get; set; }
         public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
@@ -46,7 +45,6 @@ namespace Jotunn.Configs
             Recover = recover;
         }
 
-        /// <summary>The game's requirements, in the order given, with the item prefabs looked up by name.</summary>
         internal static Piece.Requirement[] ToRequirements(RequirementConfig[] configs)
         {
             return (configs ?? new RequirementConfig[0]).Where(c => c != null).Select(c =>
@@ -64,7 +62,6 @@ namespace Jotunn.Configs
             }).ToArray();
         }
 
-        /// <summary>The crafting station of the station prefab of that name (null for none).</summary>
         internal static CraftingStation Station(string name)
         {
             if (string.IsNullOrEmpty(name))

@@ -6,7 +6,6 @@ using UnityEngine;
 
 namespace Jotunn.Entities
 {
-    /// <summary>An item cloned (inactive) from a base item, with its name, description, icons and recipe.</summary>
     public class CustomItem
     {
         public GameObject ItemPrefab { get; }
@@ -49,7 +48,6 @@ namespace Jotunn.Entities
         }
     }
 
-    /// <summary>A building piece cloned (inactive) from a base piece, set up from its config.</summary>
     public class CustomPiece
     {
         public GameObject PiecePrefab { get; }
@@ -75,7 +73,6 @@ namespace Jotunn.Entities
         }
     }
 
-    /// <summary>One plug-in's translations: language → (key without "$" → text).</summary>
     public class CustomLocalization
     {
         internal readonly Dictionary<string, Dictionary<string, string>> Translations =

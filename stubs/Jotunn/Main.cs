@@ -6,10 +6,6 @@ using Jotunn.StandIn;
 
 namespace Jotunn
 {
-    /// <summary>
-    /// Jotunn is itself a plug-in, loaded before the plug-ins that depend on it. Awake hooks the
-    /// game's language setup; Update raises OnVanillaPrefabsAvailable once the game's prefabs exist.
-    /// </summary>
     [BepInPlugin(ModGuid, ModName, Version)]
     public class Main : BaseUnityPlugin
     {
@@ -28,7 +24,6 @@ namespace Jotunn
         }
     }
 
-    /// <summary>Prints every entry and keeps it in <see cref="Entries"/> (level and text) for tests.</summary>
     public static class Logger
     {
         public static readonly List<LogEntry> Entries = new List<LogEntry>();
@@ -49,6 +44,5 @@ namespace Jotunn
 
 namespace Jotunn.StandIn
 {
-    /// <summary>One log line: Level is "Info", "Warning" or "Error".</summary>
     public readonly record struct LogEntry(string Level, string Text);
 }

@@ -14,7 +14,6 @@ namespace Jotunn.Managers
     {
         public static PrefabManager Instance { get; } = new PrefabManager();
 
-        /// <summary>Raised once, in the first frame in which the game's ZNetScene and ObjectDB exist.</summary>
         public static event Action OnVanillaPrefabsAvailable;
 
         private readonly Dictionary<string, GameObject> m_prefabs = new Dictionary<string, GameObject>();
@@ -45,7 +44,6 @@ namespace Jotunn.Managers
             }
         }
 
-        /// <summary>A prefab added here, else the game's prefab or item of that name.</summary>
         public GameObject GetPrefab(string name)
         {
             if (string.IsNullOrEmpty(name))
@@ -58,10 +56,7 @@ namespace Jotunn.Managers
             return prefab;
         }
 
-        /// <summary>
-        /// A copy of the prefab <paramref name="baseName"/> named <paramref name="name"/>, kept below a
-        /// holder that is a prefab asset (not in the scene), so that none of its scripts wake up.
-        /// </summary>
+        // Kept below a holder that is a prefab asset (not in the scene), so that none of its scripts wake up.
         public GameObject CreateClonedPrefab(string name, string baseName)
         {
             GameObject source = GetPrefab(baseName);
@@ -74,7 +69,6 @@ namespace Jotunn.Managers
             return clone;
         }
 
-        /// <summary>Registers the prefab by name, with the game's ZNetScene once it exists.</summary>
         public void AddPrefab(GameObject prefab)
         {
             if (!prefab)
@@ -94,7 +88,6 @@ namespace Jotunn.Managers
     {
         public static ItemManager Instance { get; } = new ItemManager();
 
-        /// <summary>Adds the item prefab to ObjectDB and ZNetScene and its recipe to ObjectDB.</summary>
         public bool AddItem(CustomItem customItem)
         {
             ObjectDB db = ObjectDB.instance;
@@ -116,7 +109,6 @@ namespace Jotunn.Managers
     {
         public static PieceManager Instance { get; } = new PieceManager();
 
-        /// <summary>Adds the piece to its piece table (e.g. the hammer's) and to ZNetScene.</summary>
         public bool AddPiece(CustomPiece customPiece)
         {
             if (customPiece == null || !customPiece.Piece)
@@ -135,10 +127,6 @@ namespace Jotunn.Managers
         }
     }
 
-    /// <summary>
-    /// Keeps the plug-ins' translations and adds them to the game's Localization: English, then the
-    /// selected language over it, whenever they are added and after each SetupLanguage.
-    /// </summary>
     public class LocalizationManager
     {
         public static LocalizationManager Instance { get; } = new LocalizationManager();
@@ -175,7 +163,6 @@ namespace Jotunn.Managers
         }
     }
 
-    /// <summary>Registers console commands with the game's terminal.</summary>
     public class CommandManager
     {
         public static CommandManager Instance { get; } = new CommandManager();
@@ -186,7 +173,6 @@ namespace Jotunn.Managers
         }
     }
 
-    /// <summary>A console command: typed as Name, Run gets the words after it.</summary>
     public abstract class ConsoleCommand
     {
         public abstract string Name { get; }

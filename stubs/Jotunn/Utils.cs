@@ -9,14 +9,12 @@ namespace Jotunn.Utils
 {
     public static class AssetUtils
     {
-        /// <summary>A texture decoded from PNG/JPG bytes, or null when they are no image.</summary>
         public static Texture2D LoadImage(byte[] data)
         {
             var texture = new Texture2D(2, 2);
             return texture.LoadImage(data) ? texture : null;
         }
 
-        /// <summary>The asset bundle embedded in the assembly as a resource whose name ends with the bundle name.</summary>
         public static AssetBundle LoadAssetBundleFromResources(string bundleName, Assembly resourceAssembly)
         {
             string resource = resourceAssembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(bundleName));
@@ -33,14 +31,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 
     public enum CompatibilityLevel

@@ -21,8 +21,6 @@ namespace UnityEngine
             using var reader = new StreamReader(stream, Encoding.UTF8);
             return Parse(reader.ReadToEnd());
         }
-        public static AssetBundle LoadFromMemory(byte[] binary) => binary == null ? null : Parse(Encoding.UTF8.GetString(binary));
-        public static AssetBundle LoadFromFile(string path) => File.Exists(path) ? Parse(File.ReadAllText(path)) : null;
 
         private static AssetBundle Parse(string text)
         {
@@ -70,20 +68,17 @@ namespace UnityEngine
             return objects[path] = go;
         }
 
-        public string[] GetAllAssetNames() => m_roots.Select(r => r.name.ToLowerInvariant()).ToArray();
-
         // A root object by name (case-insensitive), or another loaded asset of the type by name.
-        public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
-        public Object LoadAsset(string name, Type type)
+        public T LoadAsset<T>(string name) where T : Object
         {
+            Type type = typeof(T);
             string n = Path.GetFileNameWithoutExtension(name ?? "");
             if (type.IsAssignableFrom(typeof(GameObject)))
             {
                 GameObject root = m_roots.FirstOrDefault(r => r && string.Equals(r.name, n, StringComparison.OrdinalIgnoreCase));
-                if (root) return root;
+                if (root) return (T)(Object)root;
             }
-            return m_assets.FirstOrDefault(a => a && type.IsInstanceOfType(a) && string.Equals(a.name, n, StringComparison.OrdinalIgnoreCase));
+            return (T)m_assets.FirstOrDefault(a => a && type.IsInstanceOfType(a) && string.Equals(a.name, n, StringComparison.OrdinalIgnoreCase));
         }
 
         // false keeps what was loaded; true destroys it too.

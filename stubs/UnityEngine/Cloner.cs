@@ -84,7 +84,7 @@ namespace UnityEngine.StandIn
                 case Material m: copy = new Material(m); break;
                 case Mesh m: copy = new Mesh { bounds = m.bounds }; break;
                 case Texture2D tex:
-                    var t = new Texture2D(tex.width, tex.height, tex.format, false);
+                    var t = new Texture2D(tex.width, tex.height);
                     t.SetPixels32(tex.GetPixels32());
                     copy = t;
                     break;

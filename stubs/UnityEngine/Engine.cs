@@ -13,7 +13,7 @@ namespace UnityEngine.StandIn
 
         internal static GameObject s_constructingFor;
         private static readonly List<MonoBehaviour> s_scripts = new List<MonoBehaviour>();
-        private static readonly List<(Object target, float due)> s_destroys = new List<(Object, float)>();
+        private static readonly List<Object> s_destroys = new List<Object>();
         private static readonly List<Invocation> s_invokes = new List<Invocation>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
 
@@ -21,16 +21,14 @@ namespace UnityEngine.StandIn
         {
             public MonoBehaviour Target;
             public string Method;
-            public float Due, Repeat;
+            public float Due;
         }
 
         // One frame of dt seconds: Start, FixedUpdate, Update, due Invokes, LateUpdate, then the end-of-frame Destroys.
         public static void Frame(float dt)
         {
             Time.deltaTime = dt;
-            Time.fixedDeltaTime = dt;
             Time.time += dt;
-            Time.frameCount++;
             s_scripts.RemoveAll(s => s.m_destroyed);
             MonoBehaviour[] scripts = s_scripts.ToArray();
             RunStarts(scripts);
@@ -45,14 +43,6 @@ namespace UnityEngine.StandIn
 
         // A prefab asset: the object and everything below it is not in the scene (no Awake, Update, raycast hits;
         // not listed by FindObjectsByType), though GetComponent(s)InChildren still finds its parts.
-        public static void MarkPrefab(GameObject go)
-        {
-            if (go.m_prefabAsset) return;
-            bool was = go.activeInHierarchy;
-            go.m_prefabAsset = true;
-            ActivationChanged(go, was);
-        }
-        public static bool IsPrefab(GameObject go) => go.IsPrefabAsset;
         public static GameObject NewPrefab(string name)
         {
             var go = new GameObject(name);
@@ -77,31 +67,26 @@ namespace UnityEngine.StandIn
             foreach (Invocation i in s_invokes.OrderBy(i => i.Due).ToArray())
             {
                 if (!s_invokes.Contains(i) || i.Due > Time.time) continue;
-                if (i.Target.m_destroyed) { s_invokes.Remove(i); continue; }
-                if (i.Repeat > 0f) i.Due += i.Repeat;
-                else s_invokes.Remove(i);
-                Call(i.Target, i.Method);
+                s_invokes.Remove(i);
+                if (!i.Target.m_destroyed) Call(i.Target, i.Method);
             }
         }
 
         private static void RunDestroys()
         {
-            foreach (var d in s_destroys.ToArray())
+            foreach (Object target in s_destroys.ToArray())
             {
-                if (d.due > Time.time) continue;
-                s_destroys.Remove(d);
-                if (d.target) d.target.DestroyNow();
+                s_destroys.Remove(target);
+                if (target) target.DestroyNow();
             }
         }
 
-        internal static void ScheduleDestroy(Object target, float due) => s_destroys.Add((target, due));
+        internal static void ScheduleDestroy(Object target) => s_destroys.Add(target);
 
-        internal static void AddInvoke(MonoBehaviour target, string method, float delay, float repeat) =>
-            s_invokes.Add(new Invocation { Target = target, Method = method, Due = Time.time + delay, Repeat = repeat });
+        internal static void AddInvoke(MonoBehaviour target, string method, float delay) =>
+            s_invokes.Add(new Invocation { Target = target, Method = method, Due = Time.time + delay });
         internal static void CancelInvoke(MonoBehaviour target, string method) =>
             s_invokes.RemoveAll(i => i.Target == target && (method == null || i.Method == method));
-        internal static bool IsInvoking(MonoBehaviour target, string method) =>
-            s_invokes.Any(i => i.Target == target && (method == null || i.Method == method));
 
         internal static Component Construct(Type type, GameObject owner)
         {
@@ -151,7 +136,7 @@ namespace UnityEngine.StandIn
             else Deactivate(s);
         }
 
-        // The object's activeInHierarchy may have changed (SetActive, SetParent, MarkPrefab): run the callbacks.
+        // The object's activeInHierarchy may have changed (SetActive, SetParent): run the callbacks.
         internal static void ActivationChanged(GameObject go, bool wasActive)
         {
             bool now = go.activeInHierarchy;
@@ -203,7 +188,7 @@ namespace UnityEngine.StandIn
             if (c.m_destroyed) return;
             if (c is Transform)
             {
-                Debug.LogError("Destroying the transform component is not allowed; destroy the GameObject instead.");
+                System.Console.Error.WriteLine("[Error] Destroying the transform component is not allowed; destroy the GameObject instead.");
                 return;
             }
             if (c is MonoBehaviour s)

@@ -11,12 +11,11 @@ namespace UnityEngine
         [NonSerialized] internal readonly List<Component> m_components = new List<Component>();
         [NonSerialized] internal Transform m_transform;
         [NonSerialized] internal bool m_activeSelf = true;
-        // Set on the root of a prefab asset (see Engine.MarkPrefab): it and its children are not in the scene.
+        // Set on the root of a prefab asset (see Engine.NewPrefab): it and its children are not in the scene.
         [NonSerialized] internal bool m_prefabAsset;
         [NonSerialized] private int m_layer;
         [NonSerialized] private string m_tag = "Untagged";
 
-        public GameObject() : this("GameObject") { }
         public GameObject(string name) : this(name, typeof(Transform)) { }
         public GameObject(string name, params Type[] components) : this(name, typeof(Transform))
         {
@@ -33,10 +32,8 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get => m_layer; set => m_layer = value; }
         public string tag { get => m_tag; set => m_tag = value ?? "Untagged"; }
-        public bool CompareTag(string tag) => m_tag == tag;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeSelf && !m_prefabAsset && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
-        internal bool IsPrefabAsset => m_prefabAsset || (m_transform.m_parent != null && m_transform.m_parent.gameObject.IsPrefabAsset);
 
         public void SetActive(bool value)
         {
@@ -76,20 +73,13 @@ namespace UnityEngine
 
         // Components of a type (classes or interfaces), in component order.
         internal IEnumerable<T> Own<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>();
-        internal IEnumerable<Component> Own(Type type) => m_components.Where(c => !c.m_destroyed && type.IsInstanceOfType(c));
 
         public T GetComponent<T>() => Own<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => Own(type).FirstOrDefault();
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-        public T[] GetComponents<T>() => Own<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(Own<T>()); }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Below<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Below<T>(includeInactive).ToArray();
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => Above<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Above<T>(includeInactive).ToArray();
 
         // Depth first, the object itself first; an inactive object (activeSelf) and what is below it is skipped unless includeInactive.
         internal IEnumerable<T> Below<T>(bool includeInactive)
@@ -106,9 +96,6 @@ namespace UnityEngine
                     foreach (T c in t.gameObject.Own<T>()) yield return c;
         }
 
-        public static GameObject Find(string name) =>
-            s_live.Values.OfType<GameObject>().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
-
         internal override void DestroyNow() => Engine.DestroyGameObject(this);
     }
 
@@ -122,19 +109,16 @@ namespace UnityEngine
         public Transform transform => m_gameObject.m_transform;
         public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; } }
         public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-        public bool CompareTag(string tag) => m_gameObject.CompareTag(tag);
+        public bool CompareTag(string tag) => m_gameObject.tag == tag;
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
+        public T[] GetComponents<T>() => m_gameObject.Own<T>().ToArray();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
+        public T GetComponentInParent<T>() => m_gameObject.Above<T>(false).FirstOrDefault();
 
         internal override void DestroyNow() => Engine.DestroyComponent(this);
     }
@@ -160,20 +144,15 @@ namespace UnityEngine
     {
         [NonSerialized] internal bool m_awoken, m_started, m_enabledCalled;
 
-        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => Engine.CancelInvoke(this, null);
+        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time);
         public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
-        public bool IsInvoking() => Engine.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
     }
 
     public partial class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var created = (ScriptableObject)Activator.CreateInstance(type, true);
+            var created = (T)Activator.CreateInstance(typeof(T), true);
             Engine.Call(created, "Awake");
             Engine.Call(created, "OnEnable");
             return created;

@@ -6,7 +6,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public partial class Object
     {
@@ -39,20 +39,15 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? ReferenceEquals(this, o) : other == null && m_destroyed;
         public override int GetHashCode() => m_instanceId;
 
-        // Destroy: end of the frame (or after t seconds); DestroyImmediate: at once.
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t)
+        // Destroy: at the end of the frame; DestroyImmediate: at once.
+        public static void Destroy(Object obj)
         {
-            if (!obj) return;
-            Engine.ScheduleDestroy(obj, Time.time + t);
+            if (obj) Engine.ScheduleDestroy(obj);
         }
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
-            if (!obj) return;
-            obj.DestroyNow();
+            if (obj) obj.DestroyNow();
         }
-        public static void DontDestroyOnLoad(Object target) { }
 
         internal virtual void DestroyNow() => MarkDestroyed();
         internal void MarkDestroyed()
@@ -64,8 +59,6 @@ namespace UnityEngine
         // Components active in the scene (enabled ones for behaviours), GameObjects active in the scene, other live objects.
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
             s_live.Values.OfType<T>().Where(InScene).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => s_live.Values.OfType<T>().FirstOrDefault(InScene);
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
 
         private static bool InScene(Object o) => o switch
         {
@@ -78,12 +71,6 @@ namespace UnityEngine
         };
 
         // Instantiate: clones like the engine (see Cloner).
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, false, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, false, position, rotation);
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, false, position, rotation);
@@ -94,7 +81,6 @@ namespace UnityEngine
     {
         // Every live object of the type, prefabs and inactive ones included.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.s_live.Values.OfType<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.s_live.Values.Where(type.IsInstanceOfType).ToArray();
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -1,20 +1,16 @@
-// Stand-in for the Unity engine: colliders, Rigidbody (data only), Physics.Raycast over box colliders, LayerMask; NavMesh (all walkable).
+// Stand-in for the Unity engine: colliders, Rigidbody (data only), Physics.RaycastNonAlloc over box colliders, LayerMask; NavMesh (all walkable).
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ForceMode { VelocityChange = 2 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     public partial class Collider : Component
     {
         public bool enabled = true;
         public bool isTrigger;
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
-        // World-space axis-aligned box (rotation ignored).
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     public partial class BoxCollider : Collider
@@ -26,7 +22,8 @@ namespace UnityEngine
         public Vector3 center = Vector3.zero;
         public Vector3 size = Vector3.one;
 
-        public override Bounds bounds
+        // World-space axis-aligned box (rotation ignored).
+        public Bounds bounds
         {
             get
             {
@@ -36,124 +33,48 @@ namespace UnityEngine
         }
     }
 
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center = Vector3.zero;
-        public float radius = 0.5f;
-        public override Bounds bounds
-        {
-            get
-            {
-                Vector3 s = transform.lossyScale;
-                float r = radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
-                return new Bounds(transform.TransformPoint(center), Vector3.one * (2f * r));
-            }
-        }
-    }
-
-    public partial class CapsuleCollider : Collider
-    {
-        public Vector3 center = Vector3.zero;
-        public float radius = 0.5f;
-        public float height = 2f;
-        public int direction = 1;
-    }
-
-    public partial class MeshCollider : Collider
-    {
-        public Mesh sharedMesh;
-        public bool convex;
-    }
-
     // Data only: nothing integrates the velocity (no physics simulation).
     public partial class Rigidbody : Component
     {
         public Vector3 linearVelocity;
-        public Vector3 angularVelocity;
-        public float mass = 1f;
-        public bool isKinematic;
-        public bool useGravity = true;
 
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            float m = mass > 0f ? mass : 1f;
-            linearVelocity += mode switch
-            {
-                ForceMode.VelocityChange => force,
-                ForceMode.Impulse => force / m,
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                _ => force * Time.fixedDeltaTime / m,
-            };
-        }
+        // The only mode used is VelocityChange.
+        public void AddForce(Vector3 force, ForceMode mode) => linearVelocity += force;
     }
 
     public partial struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     public static partial class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = -1;
-        public static bool queriesHitTriggers = true;
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
-            int n = Math.Min(hits.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = hits[i];
-            return n;
-        }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = hits.Count > 0 ? hits[0] : default;
-            return hits.Count > 0;
-        }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        // The enabled box colliders of active objects on a layer of the mask, nearest first.
-        private static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
+        // The enabled box colliders of active objects on a layer of the mask (triggers ignored), nearest first.
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var hits = new List<RaycastHit>();
             Vector3 dir = direction.normalized;
-            if (dir.sqrMagnitude == 0f) return hits;
-            bool hitTriggers = triggers == QueryTriggerInteraction.Collide || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            if (dir.sqrMagnitude == 0f) return 0;
             BoxCollider.s_all.RemoveAll(b => b.m_destroyed);
             foreach (BoxCollider box in BoxCollider.s_all)
             {
                 if (!box.enabled || !box.gameObject.activeInHierarchy || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
-                if (box.isTrigger && !hitTriggers) continue;
-                if (Slab(box.bounds, origin, dir, out float distance, out Vector3 normal) && distance <= maxDistance)
-                    hits.Add(new RaycastHit { point = origin + dir * distance, normal = normal, distance = distance, collider = box });
+                if (box.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
+                if (Slab(box.bounds, origin, dir, out float distance) && distance <= maxDistance)
+                    hits.Add(new RaycastHit { point = origin + dir * distance, distance = distance, collider = box });
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
-            return hits;
+            int n = Math.Min(hits.Count, results.Length);
+            for (int i = 0; i < n; i++) results[i] = hits[i];
+            return n;
         }
 
-        private static bool Slab(Bounds b, Vector3 o, Vector3 d, out float distance, out Vector3 normal)
+        private static bool Slab(Bounds b, Vector3 o, Vector3 d, out float distance)
         {
             float tMin = 0f, tMax = float.PositiveInfinity;
-            normal = Vector3.zero;
             Vector3 lo = b.min, hi = b.max;
             for (int axis = 0; axis < 3; axis++)
             {
@@ -163,18 +84,11 @@ namespace UnityEngine
                     continue;
                 }
                 float t1 = (lo[axis] - o[axis]) / d[axis], t2 = (hi[axis] - o[axis]) / d[axis];
-                float sign = -1f;
-                if (t1 > t2) { (t1, t2) = (t2, t1); sign = 1f; }
-                if (t1 > tMin)
-                {
-                    tMin = t1;
-                    normal = Vector3.zero;
-                    normal[axis] = sign;
-                }
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                if (t1 > tMin) tMin = t1;
                 tMax = Math.Min(tMax, t2);
                 if (tMin > tMax) { distance = 0f; return false; }
             }
-            if (normal == Vector3.zero) normal = -d;
             distance = tMin;
             return true;
         }
@@ -182,13 +96,7 @@ namespace UnityEngine
 
     public partial struct LayerMask
     {
-        private int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(StandIn.Layers.Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? StandIn.Layers.Names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -221,9 +129,6 @@ namespace UnityEngine.AI
     public partial struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public bool hit { get; set; }
     }
 
     public partial struct NavMeshQueryFilter
@@ -235,10 +140,6 @@ namespace UnityEngine.AI
     public partial struct NavMeshBuildSettings
     {
         public int agentTypeID { get; set; }
-        public float agentRadius { get; set; }
-        public float agentHeight { get; set; }
-        public float agentClimb { get; set; }
-        public float agentSlope { get; set; }
     }
 
     // The whole world is walkable: a point is on the mesh, and no edge lies between two points.
@@ -246,19 +147,15 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, hit = true };
+            hit = new NavMeshHit { position = sourcePosition };
             return true;
         }
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter) =>
-            SamplePosition(sourcePosition, out hit, maxDistance, filter.areaMask);
-        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
+        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, NavMeshQueryFilter filter)
         {
-            hit = new NavMeshHit { position = targetPosition, normal = Vector3.zero, distance = Vector3.Distance(sourcePosition, targetPosition), hit = false };
+            hit = new NavMeshHit { position = targetPosition };
             return false;
         }
-        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, NavMeshQueryFilter filter) =>
-            Raycast(sourcePosition, targetPosition, out hit, filter.areaMask);
     }
 }

@@ -6,17 +6,9 @@ using StbImageWriteSharp;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
 
-    public partial class Texture : Object
-    {
-        public virtual int width => 0;
-        public virtual int height => 0;
-        public FilterMode filterMode = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
-    }
+    public partial class Texture : Object { }
 
     public partial class Texture2D : Texture
     {
@@ -25,15 +17,10 @@ namespace UnityEngine
         internal Color32[] m_pixels;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            format = textureFormat;
-            Resize(width, height);
-        }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Resize(width, height);
 
-        public TextureFormat format { get; private set; }
-        public override int width => m_width;
-        public override int height => m_height;
+        public int width => m_width;
+        public int height => m_height;
 
         private void Resize(int width, int height)
         {
@@ -41,14 +28,7 @@ namespace UnityEngine
             m_height = Math.Max(0, height);
             m_pixels = new Color32[m_width * m_height];
         }
-        public bool Reinitialize(int width, int height) { Resize(width, height); return true; }
 
-        public Color GetPixel(int x, int y) => m_pixels[Math.Clamp(y, 0, m_height - 1) * m_width + Math.Clamp(x, 0, m_width - 1)];
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < m_width && y < m_height) m_pixels[y * m_width + x] = color;
-        }
-        public Color[] GetPixels() => GetPixels(0, 0, m_width, m_height);
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
             if (x < 0 || y < 0 || blockWidth < 0 || blockHeight < 0 || x + blockWidth > m_width || y + blockHeight > m_height)
@@ -59,14 +39,10 @@ namespace UnityEngine
                     result[row * blockWidth + col] = m_pixels[(y + row) * m_width + x + col];
             return result;
         }
-        public void SetPixels(Color[] colors) => SetPixels(0, 0, m_width, m_height, colors);
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
+        public void SetPixels(Color[] colors)
         {
-            if (colors.Length < blockWidth * blockHeight || x < 0 || y < 0 || x + blockWidth > m_width || y + blockHeight > m_height)
-                throw new ArgumentException("Texture rectangle or array size is wrong");
-            for (int row = 0; row < blockHeight; row++)
-                for (int col = 0; col < blockWidth; col++)
-                    m_pixels[(y + row) * m_width + x + col] = colors[row * blockWidth + col];
+            if (colors.Length < m_pixels.Length) throw new ArgumentException("Texture rectangle or array size is wrong");
+            for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = colors[i];
         }
         public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         public void SetPixels32(Color32[] colors)
@@ -75,8 +51,6 @@ namespace UnityEngine
             Array.Copy(colors, m_pixels, m_pixels.Length);
         }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         // Image files store the top row first; the texture the bottom one.
         internal void LoadRgba(byte[] rgba, int w, int h)
@@ -105,8 +79,7 @@ namespace UnityEngine
 
     public static partial class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             if (data == null || data.Length == 0) return false;
             ImageResult image;
@@ -127,16 +100,7 @@ namespace UnityEngine
     {
         private Sprite() { }
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-        // pivot is given normalised (0..1) and kept in pixels, like the engine.
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite
-        {
-            texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-            pixelsPerUnit = pixelsPerUnit, name = texture ? texture.name : "",
-        };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, name = texture ? texture.name : "" };
     }
 }

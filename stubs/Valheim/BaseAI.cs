@@ -62,10 +62,8 @@ public class BaseAI : MonoBehaviour
         RandomMovement(dt, m_patrol ? m_patrolPoint : m_spawnPoint, false);
     }
 
-    /// <summary>
-    /// Walks to the random move target; when the timer runs out a new target is picked within
-    /// m_randomMoveRange of the centre (the centre itself when the creature strayed farther).
-    /// </summary>
+    // Walks to the random move target; when the timer runs out a new target is picked within
+    // m_randomMoveRange of the centre (the centre itself when the creature strayed farther).
     public void RandomMovement(float dt, Vector3 centerPoint, bool snapToGround = false)
     {
         m_randomMoveUpdateTimer -= dt;
@@ -94,7 +92,7 @@ public class BaseAI : MonoBehaviour
         }
     }
 
-    /// <summary>Steers toward the point; true once within the distance (or half a metre), then stops.</summary>
+    // Steers toward the point; true once within the distance (or half a metre), then stops.
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         if (Utils.DistanceXZ(transform.position, point) <= Mathf.Max(dist, 0.5f))
@@ -129,7 +127,6 @@ public class BaseAI : MonoBehaviour
         MoveTo(dt, go.transform.position, 0f, distance > 10f);
     }
 
-    /// <summary>The whole world is walkable navmesh.</summary>
     public bool HavePath(Vector3 target)
     {
         return !Pathfinding.instance || Pathfinding.instance.HavePath(transform.position, target, m_pathAgentType);
@@ -159,7 +156,7 @@ public class BaseAI : MonoBehaviour
         }
     }
 
-    /// <summary>Players and tames on one side, monsters on the other; plant eaters are nobody's enemy.</summary>
+    // Players and tames on one side, monsters on the other; plant eaters are nobody's enemy.
     public static bool IsEnemy(Character a, Character b)
     {
         Character.Faction fa = a.GetFaction();
@@ -222,7 +219,6 @@ public class MonsterAI : BaseAI
     public GameObject GetFollowTarget() => m_follow;
 }
 
-/// <summary>A building or object a monster may attack.</summary>
 public class StaticTarget : MonoBehaviour
 {
 }

@@ -10,8 +10,7 @@ public class Character : MonoBehaviour, Hoverable
     {
         Players,
         AnimalsVeg,
-        ForestMonsters,
-        Undead
+        ForestMonsters
     }
 
     private static readonly List<Character> s_characters = new List<Character>();
@@ -59,7 +58,7 @@ public class Character : MonoBehaviour, Hoverable
         }
     }
 
-    /// <summary>Walks or runs along m_moveDir, turns to face it, and keeps the feet on the floor.</summary>
+    // Walks or runs along m_moveDir, turns to face it, and keeps the feet on the floor.
     protected void UpdateMotion(float dt)
     {
         Vector3 dir = m_moveDir;
@@ -115,7 +114,7 @@ public class Character : MonoBehaviour, Hoverable
 
     public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
 
-    /// <summary>Sets the health; at zero or less the character dies.</summary>
+    // Sets the health; at zero or less the character dies.
     public void SetHealth(float health)
     {
         if (!m_nview || !m_nview.IsOwner() || IsDead())

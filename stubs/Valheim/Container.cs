@@ -3,12 +3,11 @@
 // in use until it is closed.
 using UnityEngine;
 
-public class Container : MonoBehaviour, Hoverable, Interactable
+public class Container : MonoBehaviour
 {
     public enum PrivacySetting
     {
         Private,
-        Group,
         Public
     }
 
@@ -48,8 +47,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return Localization.instance.Localize(text + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
     }
 
-    public string GetHoverName() => Localization.instance.Localize(m_name);
-
     // Patched by name ("Interact"): one overload.
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
@@ -72,8 +69,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     public bool CheckAccess(long playerID)
     {
         if (m_privacy != PrivacySetting.Private)
@@ -85,7 +80,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return creator == 0L || creator == playerID;
     }
 
-    /// <summary>Open (in use) locally and in the shared ZDO flag, until SetInUse(false) closes it.</summary>
+    // Open (in use) locally and in the shared ZDO flag, until SetInUse(false) closes it.
     public void SetInUse(bool inUse)
     {
         if (m_inUse == inUse)
@@ -117,7 +112,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_nview.GetZDO().Set(ZDOVars.s_items, m_lastData);
     }
 
-    /// <summary>Reads the inventory back from the ZDO when its data changed since the last save or load.</summary>
+    // Reads the inventory back from the ZDO when its data changed since the last save or load.
     public void Load()
     {
         if (!m_nview || !m_nview.IsValid())
@@ -149,7 +144,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    /// <summary>Spawns every item: into a new container of the given prefab, else as loose drops.</summary>
+    // Spawns every item: into a new container of the given prefab, else as loose drops.
     public void DropAllItems(GameObject lootContainerPrefab = null)
     {
         if (lootContainerPrefab)
@@ -174,7 +169,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 }
 
-/// <summary>Wards; none stand in this world, so every place may be used.</summary>
+// Wards; none stand in this world, so every place may be used.
 public class PrivateArea : MonoBehaviour
 {
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) => true;

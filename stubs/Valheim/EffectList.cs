@@ -11,30 +11,16 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
         public bool m_attach;
-        public bool m_scale;
     }
 
-    public bool HasEffects()
-    {
-        foreach (EffectData effect in m_effectPrefabs)
-        {
-            if (effect.m_enabled && effect.m_prefab)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
-    /// <summary>Spawns every enabled effect at the position (attached to the parent where asked).</summary>
+    // Spawns every effect at the position (attached to the parent where asked).
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID owner = default)
     {
         List<GameObject> created = new List<GameObject>();
         foreach (EffectData effect in m_effectPrefabs)
         {
-            if (!effect.m_enabled || !effect.m_prefab)
+            if (!effect.m_prefab)
             {
                 continue;
             }
@@ -42,10 +28,6 @@ public class EffectList
             if (effect.m_attach && baseParent)
             {
                 go.transform.SetParent(baseParent, true);
-            }
-            if (effect.m_scale)
-            {
-                go.transform.localScale = go.transform.localScale * scale;
             }
             created.Add(go);
         }

@@ -17,5 +17,4 @@ public class Growup : MonoBehaviour
 public class Procreation : MonoBehaviour
 {
     public float m_totalCheckRange = 10f;
-    public GameObject m_offspring;
 }

@@ -6,7 +6,6 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2
     }
 
@@ -29,13 +28,6 @@ public class MessageHud : MonoBehaviour
 
 public class Hud : MonoBehaviour
 {
-    public static Hud instance;
-
-    private void Awake()
-    {
-        instance = this;
-    }
-
-    /// <summary>No radial menu exists in this world.</summary>
+    // No radial menu exists in this world.
     public static bool InRadial() => false;
 }

@@ -60,7 +60,6 @@ public class Humanoid : Character
             default:
                 return false;
         }
-        item.m_equipped = true;
         SetupEquipment();
         return true;
     }
@@ -75,7 +74,6 @@ public class Humanoid : Character
         if (m_rightItem == item) m_rightItem = null;
         if (m_hiddenLeftItem == item) m_hiddenLeftItem = null;
         if (m_hiddenRightItem == item) m_hiddenRightItem = null;
-        item.m_equipped = false;
         SetupEquipment();
     }
 
@@ -107,7 +105,6 @@ public class Humanoid : Character
         SetupEquipment();
     }
 
-    /// <summary>Brings the hidden items back to the hands.</summary>
     public void ShowHandItems(bool onlyRightHand = false, bool animation = true)
     {
         if (!onlyRightHand && m_hiddenLeftItem != null && m_leftItem == null)
@@ -128,16 +125,14 @@ public class Humanoid : Character
 
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? (m_unarmedWeapon ? m_unarmedWeapon.m_itemData : null);
 
-    /// <summary>Writes the equipped items' prefab hashes to the ZDO and updates the stance.</summary>
+    // Writes the equipped items' prefab hashes to the ZDO and updates the stance.
     public void SetupEquipment()
     {
         if (m_nview && m_nview.IsValid())
         {
             ZDO zdo = m_nview.GetZDO();
             zdo.Set(ZDOVars.s_leftItem, PrefabHash(m_leftItem));
-            zdo.Set(ZDOVars.s_rightItem, PrefabHash(m_rightItem));
             zdo.Set(ZDOVars.s_leftBackItem, PrefabHash(m_hiddenLeftItem));
-            zdo.Set(ZDOVars.s_rightBackItem, PrefabHash(m_hiddenRightItem));
         }
         SetupAnimationState();
     }
@@ -160,26 +155,11 @@ public class Humanoid : Character
         m_animationState = state;
     }
 
-    /// <summary>Picks up an item lying in the world into the inventory.</summary>
-    public bool Pickup(GameObject go)
-    {
-        ItemDrop drop = go ? go.GetComponent<ItemDrop>() : null;
-        if (!drop || !m_inventory.AddItem(drop.m_itemData.Clone()))
-        {
-            return false;
-        }
-        m_pickupEffects.Create(transform.position, Quaternion.identity);
-        ZNetScene.instance.Destroy(go);
-        return true;
-    }
-
     public virtual bool InPlaceMode() => false;
 }
 
-/// <summary>The bones that equipped items hang on.</summary>
+// The bones that equipped items hang on.
 public class VisEquipment : MonoBehaviour
 {
     public Transform m_leftHand;
-    public Transform m_rightHand;
-    public Transform m_backShield;
 }

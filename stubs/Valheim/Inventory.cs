@@ -6,7 +6,6 @@ using UnityEngine;
 public class Inventory
 {
     public string m_name;
-    public Sprite m_bkg;
     public int m_width;
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -15,7 +14,6 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
@@ -68,7 +66,7 @@ public class Inventory
         return new Vector2i(-1, -1);
     }
 
-    /// <summary>Whether the whole stack fits onto existing stacks and into empty slots.</summary>
+    // Whether the whole stack fits onto existing stacks and into empty slots.
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         int left = stack < 0 ? item.m_stack : stack;
@@ -83,7 +81,7 @@ public class Inventory
         return left <= free * Mathf.Max(1, item.m_shared.m_maxStackSize);
     }
 
-    /// <summary>Adds the whole item: onto existing stacks first, the rest into empty slots.</summary>
+    // Adds the whole item: onto existing stacks first, the rest into empty slots.
     public bool AddItem(ItemDrop.ItemData item)
     {
         if (!CanAddItem(item))
@@ -114,7 +112,7 @@ public class Inventory
         return true;
     }
 
-    /// <summary>Puts the item in the slot: an empty one, or onto a stack of its kind with room for all of it.</summary>
+    // Puts the item in the slot: an empty one, or onto a stack of its kind with room for all of it.
     public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
     {
         ItemDrop.ItemData target = GetItemAt(pos.x, pos.y);
@@ -135,7 +133,7 @@ public class Inventory
         return true;
     }
 
-    /// <summary>Adds an amount of the item to the slot (a copy in an empty slot); true when all of it went in.</summary>
+    // Adds an amount of the item to the slot (a copy in an empty slot); true when all of it went in.
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool allowOverStack)
     {
         ItemDrop.ItemData target = GetItemAt(x, y);
@@ -145,7 +143,6 @@ public class Inventory
             ItemDrop.ItemData copy = item.Clone();
             copy.m_stack = allowOverStack ? amount : Mathf.Min(amount, Mathf.Max(1, item.m_shared.m_maxStackSize));
             copy.m_gridPos = new Vector2i(x, y);
-            copy.m_equipped = false;
             m_inventory.Add(copy);
             added = copy.m_stack;
         }
@@ -207,19 +204,13 @@ public class Inventory
 
     public void Save(ZPackage pkg)
     {
-        pkg.Write(1);
         pkg.Write(m_inventory.Count);
         foreach (ItemDrop.ItemData item in m_inventory)
         {
             pkg.Write(item.m_dropPrefab ? item.m_dropPrefab.name : "");
             pkg.Write(item.m_stack);
-            pkg.Write(item.m_durability);
             pkg.Write(item.m_gridPos);
-            pkg.Write(item.m_equipped);
             pkg.Write(item.m_quality);
-            pkg.Write(item.m_variant);
-            pkg.Write(item.m_crafterID);
-            pkg.Write(item.m_crafterName);
         }
     }
 
@@ -228,26 +219,20 @@ public class Inventory
         Load(pkg, true);
     }
 
-    /// <summary>Reads the items back (after emptying the grid when asked), then raises Changed once.</summary>
+    // Reads the items back (after emptying the grid when asked), then raises Changed once.
     public void Load(ZPackage pkg, bool clear)
     {
         if (clear)
         {
             m_inventory.Clear();
         }
-        pkg.ReadInt();
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
         {
             string name = pkg.ReadString();
             int stack = pkg.ReadInt();
-            float durability = pkg.ReadSingle();
             Vector2i pos = pkg.ReadVector2i();
-            bool equipped = pkg.ReadBool();
             int quality = pkg.ReadInt();
-            int variant = pkg.ReadInt();
-            long crafterID = pkg.ReadLong();
-            string crafterName = pkg.ReadString();
             GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
             ItemDrop drop = prefab ? prefab.GetComponent<ItemDrop>() : null;
             if (!drop)
@@ -257,20 +242,15 @@ public class Inventory
             ItemDrop.ItemData item = drop.m_itemData.Clone();
             item.m_dropPrefab = prefab;
             item.m_stack = stack;
-            item.m_durability = durability;
             item.m_gridPos = pos;
-            item.m_equipped = equipped;
             item.m_quality = quality;
-            item.m_variant = variant;
-            item.m_crafterID = crafterID;
-            item.m_crafterName = crafterName;
             m_inventory.Add(item);
         }
         Changed();
     }
 }
 
-/// <summary>The inventory screen's grid: one element per slot showing the item's amount; dropping moves items.</summary>
+// The inventory screen's grid: one element per slot showing the item's amount; dropping moves items.
 public class InventoryGrid : MonoBehaviour
 {
     [System.NonSerialized] public Inventory m_inventory;
@@ -353,7 +333,7 @@ public class InventoryElement
 
 namespace ValheimStandIn
 {
-    /// <summary>A text shown in the game's UI (nothing is drawn).</summary>
+    // A text shown in the game's UI (nothing is drawn).
     public class TextLabel
     {
         public string text = "";

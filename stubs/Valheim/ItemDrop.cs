@@ -2,16 +2,14 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour, Hoverable, Interactable
+public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
     [System.NonSerialized] public ZNetView m_nview;
-    [System.NonSerialized] public Rigidbody m_body;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_body = GetComponent<Rigidbody>();
         // A prefab's reference to itself points at the copy after Instantiate; the item names its prefab.
         if (!m_itemData.m_dropPrefab || m_itemData.m_dropPrefab == gameObject)
         {
@@ -46,8 +44,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         ZDO zdo = m_nview.GetZDO();
         zdo.Set(ZDOVars.s_stack, m_itemData.m_stack);
         zdo.Set(ZDOVars.s_quality, m_itemData.m_quality);
-        zdo.Set(ZDOVars.s_variant, m_itemData.m_variant);
-        zdo.Set(ZDOVars.s_durability, m_itemData.m_durability);
     }
 
     public void Load()
@@ -55,11 +51,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         ZDO zdo = m_nview.GetZDO();
         m_itemData.m_stack = zdo.GetInt(ZDOVars.s_stack, m_itemData.m_stack);
         m_itemData.m_quality = zdo.GetInt(ZDOVars.s_quality, m_itemData.m_quality);
-        m_itemData.m_variant = zdo.GetInt(ZDOVars.s_variant, m_itemData.m_variant);
-        m_itemData.m_durability = zdo.GetFloat(ZDOVars.s_durability, m_itemData.m_durability);
     }
 
-    /// <summary>Spawns the item's prefab with a copy of the item holding the amount.</summary>
+    // Spawns the item's prefab with a copy of the item holding the amount.
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         if (!item.m_dropPrefab)
@@ -68,7 +62,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
         ItemDrop drop = Object.Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
         drop.m_itemData = item.Clone();
-        drop.m_itemData.m_equipped = false;
         if (amount > 0)
         {
             drop.m_itemData.m_stack = amount;
@@ -77,45 +70,20 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return drop;
     }
 
-    public string GetHoverText()
-    {
-        string text = m_itemData.m_shared.m_name + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "");
-        return Localization.instance.Localize(text + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup");
-    }
-
-    public string GetHoverName() => Localization.instance.Localize(m_itemData.m_shared.m_name);
-
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        return !hold && user.Pickup(gameObject);
-    }
-
-    public bool UseItem(Humanoid user, ItemData item) => false;
-
     [System.Serializable]
     public class ItemData
     {
         public int m_stack = 1;
-        public float m_durability = 100f;
         public int m_quality = 1;
-        public int m_variant;
-        public long m_crafterID;
-        public string m_crafterName = "";
         public Vector2i m_gridPos;
-        public bool m_equipped;
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();
 
-        /// <summary>A copy of the item; the shared data stays shared.</summary>
+        // A copy of the item; the shared data stays shared.
         public ItemData Clone() => (ItemData)MemberwiseClone();
-
-        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
-
-        public bool IsEquipable() => m_shared.m_itemType != ItemType.Material && m_shared.m_itemType != ItemType.Consumable && m_shared.m_itemType != ItemType.Misc;
 
         public enum ItemType
         {
-            None,
             Material,
             Consumable,
             OneHandedWeapon,
@@ -144,7 +112,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_variants;
             public float m_weight = 1f;
             public bool m_useDurability;
-            public float m_maxDurability = 100f;
             public bool m_canBeReparied = true;
             public AnimationState m_animationState;
             public PieceTable m_buildPieces;
@@ -177,26 +144,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
 public class HitData
 {
-    public enum DamageType
-    {
-        Blunt,
-        Slash,
-        Pierce,
-        Fire,
-        Poison
-    }
-
-    public enum DamageModifier
-    {
-        Normal,
-        Resistant,
-        Weak
-    }
-
     [System.Serializable]
     public struct DamageModPair
     {
-        public DamageType m_type;
-        public DamageModifier m_modifier;
     }
 }

@@ -5,12 +5,10 @@ using UnityEngine;
 
 public class ItemStand : MonoBehaviour
 {
-    public string m_name = "$piece_itemstand";
     public Transform m_attachOther;
     [System.NonSerialized] public ZNetView m_nview;
     [System.NonSerialized] public GameObject m_visualItem;
     [System.NonSerialized] public int m_visualItemHash;
-    [System.NonSerialized] public int m_visualVariant;
 
     private void Awake()
     {
@@ -22,7 +20,7 @@ public class ItemStand : MonoBehaviour
         if (m_nview && m_nview.IsValid())
         {
             ZDO zdo = m_nview.GetZDO();
-            SetVisualItem(zdo.GetString(ZDOVars.s_item).GetStableHashCode(), zdo.GetInt(ZDOVars.s_variant), zdo.GetInt(ZDOVars.s_quality, 1));
+            SetVisualItem(zdo.GetString(ZDOVars.s_item).GetStableHashCode(), 0, 1);
         }
     }
 
@@ -45,8 +43,6 @@ public class ItemStand : MonoBehaviour
         }
         ZDO zdo = m_nview.GetZDO();
         zdo.Set(ZDOVars.s_item, item.m_dropPrefab.name);
-        zdo.Set(ZDOVars.s_variant, item.m_variant);
-        zdo.Set(ZDOVars.s_quality, item.m_quality);
         if (item.m_stack <= 1)
         {
             user.UnequipItem(item);
@@ -59,12 +55,11 @@ public class ItemStand : MonoBehaviour
     // Patched by name ("SetVisualItem"): one overload.
     private void SetVisualItem(int itemHash, int variant, int quality)
     {
-        if (m_visualItemHash == itemHash && m_visualVariant == variant)
+        if (m_visualItemHash == itemHash)
         {
             return;
         }
         m_visualItemHash = itemHash;
-        m_visualVariant = variant;
         if (m_visualItem)
         {
             Object.Destroy(m_visualItem);

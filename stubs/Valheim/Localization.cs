@@ -43,9 +43,7 @@ public class Localization
         }
     }
 
-    public string[] GetLanguages() => s_languages;
-
-    /// <summary>(Re)loads the game's own words of the language; false for a language the game lacks.</summary>
+    // (Re)loads the game's own words of the language; false for a language the game lacks.
     public bool SetupLanguage(string language)
     {
         int column = System.Array.IndexOf(s_languages, language);
@@ -69,7 +67,7 @@ public class Localization
         m_words[key.TrimStart('$')] = word;
     }
 
-    /// <summary>Replaces every known $token; unknown tokens stay as written.</summary>
+    // Replaces every known $token; unknown tokens stay as written.
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text))
@@ -79,7 +77,7 @@ public class Localization
         return s_token.Replace(text, match => m_words.TryGetValue(match.Groups[1].Value, out string word) ? word : match.Value);
     }
 
-    /// <summary>Localizes the text, then puts the localized words in for $1, $2, ...</summary>
+    // Localizes the text, then puts the localized words in for $1, $2, ...
     public string Localize(string text, params string[] words)
     {
         string result = Localize(text);

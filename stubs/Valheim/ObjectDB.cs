@@ -48,53 +48,22 @@ public class ObjectDB : MonoBehaviour
         }
         return null;
     }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-        {
-            if (recipe && recipe.m_item && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
-            {
-                return recipe;
-            }
-        }
-        return null;
-    }
-
-    public StatusEffect GetStatusEffect(int nameHash)
-    {
-        foreach (StatusEffect effect in m_StatusEffects)
-        {
-            if (effect && effect.name.GetStableHashCode() == nameHash)
-            {
-                return effect;
-            }
-        }
-        return null;
-    }
 }
 
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
 public class StatusEffect : ScriptableObject
 {
-    public string m_name = "";
-    public Sprite m_icon;
-    public float m_ttl;
     public EffectList m_startEffects = new EffectList();
-    public EffectList m_stopEffects = new EffectList();
 }
 
-/// <summary>The harpoon's pull; its start effect holds the rope line.</summary>
+// The harpoon's pull; its start effect holds the rope line.
 public class SE_Harpooned : StatusEffect
 {
 }

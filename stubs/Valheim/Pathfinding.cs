@@ -9,10 +9,7 @@ public class Pathfinding : MonoBehaviour
 
     public enum AgentType
     {
-        Humanoid = 1,
-        HumanoidBig,
-        TrollSize,
-        HorseSize
+        Humanoid = 1
     }
 
     public class AgentSettings
@@ -39,7 +36,7 @@ public class Pathfinding : MonoBehaviour
         return settings;
     }
 
-    /// <summary>The navmesh around the point is built already (the world is one navmesh).</summary>
+    // The navmesh around the point is built already (the world is one navmesh).
     public void PokeArea(Vector3 point, AgentType agentType)
     {
     }

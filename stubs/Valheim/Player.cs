@@ -13,7 +13,6 @@ public class Player : Humanoid
     public float m_dodgeSpeed = 6f;
     public float m_teleportDuration = 3f;
     [System.NonSerialized] public string m_playerName = "";
-    [System.NonSerialized] public long m_playerID;
     [System.NonSerialized] public CraftingStation m_currentStation;
     [System.NonSerialized] public Vector3 m_queuedDodgeDir;
     [System.NonSerialized] public float m_dodgeTimer;
@@ -30,7 +29,6 @@ public class Player : Humanoid
         if (m_nview && m_nview.IsValid())
         {
             m_playerName = m_nview.GetZDO().GetString(ZDOVars.s_playerName);
-            m_playerID = m_nview.GetZDO().GetLong(ZDOVars.s_playerID);
         }
     }
 
@@ -46,7 +44,7 @@ public class Player : Humanoid
 
     public static List<Player> GetAllPlayers() => s_players;
 
-    /// <summary>Makes this the local player, named and identified by the game's profile.</summary>
+    // Makes this the local player, named by the game's profile.
     public void SetLocalPlayer()
     {
         m_localPlayer = this;
@@ -59,17 +57,14 @@ public class Player : Humanoid
 
     public void SetPlayerID(long playerID, string name)
     {
-        m_playerID = playerID;
         m_playerName = name;
         if (m_nview && m_nview.IsValid())
         {
-            m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID);
             m_nview.GetZDO().Set(ZDOVars.s_playerName, name);
         }
     }
 
     public string GetPlayerName() => m_playerName;
-    public long GetPlayerID() => m_playerID;
 
     private void Update()
     {

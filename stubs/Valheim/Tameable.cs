@@ -4,7 +4,7 @@
 // child (a Sadle), shown while the ZDO says a saddle is on.
 using UnityEngine;
 
-public class Tameable : MonoBehaviour, Interactable, Hoverable
+public class Tameable : MonoBehaviour
 {
     public float m_fedDuration = 600f;
     public ItemDrop m_saddleItem;
@@ -131,7 +131,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
 
     public bool HaveSaddle() => m_saddle && m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_haveSaddle);
 
-    /// <summary>Asks the owner to take the saddle off and drop its item toward the user.</summary>
+    // Asks the owner to take the saddle off and drop its item toward the user.
     public void DropSaddle(Vector3 userPoint)
     {
         m_nview.InvokeRPC("RemoveSaddle", userPoint);
@@ -190,8 +190,8 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     }
 }
 
-/// <summary>The saddle on a tame: hover and use; alternate use takes the saddle off.</summary>
-public class Sadle : MonoBehaviour, Interactable, Hoverable
+// The saddle on a tame: hover and use; alternate use takes the saddle off.
+public class Sadle : MonoBehaviour
 {
     public string m_hoverText = "";
     public float m_maxUseRange = 10f;
@@ -215,8 +215,6 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     // Patched by name (nameof(GetHoverText)): one overload.
     public string GetHoverText()
     {
@@ -228,8 +226,6 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable
             ? "\n[<color=yellow><b>$KEY_AltKeys + $KEY_Use</b></color>] $hud_saddle_remove"
             : "\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] $hud_saddle_remove"));
     }
-
-    public string GetHoverName() => Localization.instance.Localize(m_hoverText);
 
     public float GetHoverOffset() => 0f;
 }

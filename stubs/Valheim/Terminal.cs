@@ -11,14 +11,12 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public string Command;
         public string Description;
         public System.Action<string[]> Action;
         public System.Func<List<string>> OptionsFetcher;
 
         public ConsoleCommand(string command, string description, System.Action<string[]> action, System.Func<List<string>> optionsFetcher = null)
         {
-            Command = command;
             Description = description;
             Action = action;
             OptionsFetcher = optionsFetcher;
@@ -30,7 +28,6 @@ public class Terminal : MonoBehaviour
         public void RunAction(string[] args) => Action(args);
     }
 
-    /// <summary>Runs the line's command; false (and a printed line) for an unknown one.</summary>
     public bool TryRunCommand(string line)
     {
         string[] words = (line ?? "").Split(' ', System.StringSplitOptions.RemoveEmptyEntries);

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public static class StringExtensionMethods
 {
-    /// <summary>Deterministic across runs and machines (FNV-1a over the UTF-16 code units).</summary>
+    // Deterministic across runs and machines (FNV-1a over the UTF-16 code units).
     public static int GetStableHashCode(this string str)
     {
         unchecked
@@ -22,7 +22,7 @@ public static class Utils
 {
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
 
-    /// <summary>Drops "(Clone)" and whatever follows it.</summary>
+    // Drops "(Clone)" and whatever follows it.
     public static string GetPrefabName(string name)
     {
         int index = name.IndexOf("(Clone)", System.StringComparison.Ordinal);
@@ -38,7 +38,7 @@ public static class Utils
 }
 
 [System.Serializable]
-public struct Vector2i : System.IEquatable<Vector2i>
+public struct Vector2i
 {
     public int x;
     public int y;
@@ -49,10 +49,5 @@ public struct Vector2i : System.IEquatable<Vector2i>
         this.y = y;
     }
 
-    public bool Equals(Vector2i other) => x == other.x && y == other.y;
-    public override bool Equals(object obj) => obj is Vector2i other && Equals(other);
-    public override int GetHashCode() => x * 7919 + y;
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
     public override string ToString() => $"({x}, {y})";
 }

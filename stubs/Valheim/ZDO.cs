@@ -49,7 +49,6 @@ public class ZDO
     public void Set(int hash, bool value) => SetValue(hash, value ? 1 : 0);
     public void Set(int hash, string value) => SetValue(hash, value ?? "");
     public void Set(int hash, Vector3 value) => SetValue(hash, value);
-    public void Set(int hash, Quaternion value) => SetValue(hash, value);
     public void Set(int hash, byte[] value) => SetValue(hash, value);
     public void Set(KeyValuePair<int, int> hashPair, ZDOID id) => SetValue(hashPair.Key, id);
 
@@ -59,7 +58,6 @@ public class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue ? 1 : 0) != 0;
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
     public ZDOID GetZDOID(KeyValuePair<int, int> hashPair) => Get(hashPair.Key, ZDOID.None);
 
@@ -74,7 +72,6 @@ public class ZDO
     }
 
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZNet.GetUID();
 
     public void SetOwner(long uid)

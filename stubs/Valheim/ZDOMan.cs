@@ -16,7 +16,7 @@ public class ZDOMan
         instance = this;
     }
 
-    /// <summary>A new ZDO, owned by this session.</summary>
+    // A new ZDO, owned by this session.
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
         ZDO zdo = new ZDO(new ZDOID(m_sessionID, m_nextUid++), position);

@@ -6,13 +6,10 @@ public static class ZDOVars
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_leftItem = "LeftItem".GetStableHashCode();
-    public static readonly int s_rightItem = "RightItem".GetStableHashCode();
     public static readonly int s_leftBackItem = "LeftBackItem".GetStableHashCode();
-    public static readonly int s_rightBackItem = "RightBackItem".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_haveSaddle = "HaveSaddle".GetStableHashCode();
     public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
@@ -21,9 +18,6 @@ public static class ZDOVars
     public static readonly int s_spawnPoint = "spawnpoint".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
-    public static readonly int s_variant = "variant".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
     public static readonly int s_item = "item".GetStableHashCode();
-    public static readonly int s_growStart = "GrowStart".GetStableHashCode();
     public static readonly System.Collections.Generic.KeyValuePair<int, int> s_target = ZDO.GetHashZDOID("target");
 }

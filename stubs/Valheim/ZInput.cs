@@ -6,9 +6,7 @@ using UnityEngine;
 
 public enum InputLayout
 {
-    Default,
-    Alternative1,
-    Alternative2
+    Default
 }
 
 public class ZInput
@@ -20,20 +18,20 @@ public class ZInput
     private static readonly HashSet<KeyCode> s_keysDown = new HashSet<KeyCode>();
     private static readonly Dictionary<string, float> s_pressedAt = new Dictionary<string, float>();
 
-    /// <summary>Stand-in helper: the button is down (and pressed) until the end of the next frame.</summary>
+    // Stand-in helper: the button is down (and pressed) until the end of the next frame.
     public static void PressButton(string name)
     {
         s_down.Add(name);
         s_pressedAt[name] = Time.time;
     }
 
-    /// <summary>Stand-in helper: the key is down until the end of the next frame.</summary>
+    // Stand-in helper: the key is down until the end of the next frame.
     public static void PressKey(KeyCode key)
     {
         s_keysDown.Add(key);
     }
 
-    /// <summary>Called at the end of each frame: what was down is released.</summary>
+    // Called at the end of each frame: what was down is released.
     public static void EndFrame()
     {
         s_released.Clear();

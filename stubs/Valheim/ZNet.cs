@@ -23,12 +23,10 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => true;
 
-    /// <summary>No server peer: this process is the server.</summary>
+    // No server peer: this process is the server.
     public ZNetPeer GetServerPeer() => null;
 
     public double GetTimeSeconds() => Time.time;
-
-    public System.DateTime GetTime() => new System.DateTime(2000, 1, 1).AddSeconds(GetTimeSeconds());
 }
 
 public class ZNetPeer

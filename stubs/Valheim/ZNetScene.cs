@@ -27,7 +27,7 @@ public class ZNetScene : MonoBehaviour
         }
     }
 
-    /// <summary>Registers a networked prefab (by name hash), as Jotunn's PrefabManager does.</summary>
+    // Registers a networked prefab (by name hash), as Jotunn's PrefabManager does.
     public void AddPrefab(GameObject prefab)
     {
         if (!m_prefabs.Contains(prefab))
@@ -81,7 +81,7 @@ public class ZNetScene : MonoBehaviour
         }
     }
 
-    /// <summary>Destroys the object and removes its ZDO from the world.</summary>
+    // Destroys the object and removes its ZDO from the world.
     public void Destroy(GameObject go)
     {
         ZNetView view = go ? go.GetComponent<ZNetView>() : null;
@@ -103,7 +103,7 @@ public class ZNetScene : MonoBehaviour
         CreateMissingInstances();
     }
 
-    /// <summary>Makes an instance of its prefab for every ZDO that has none (all areas count as loaded).</summary>
+    // Makes an instance of its prefab for every ZDO that has none (all areas count as loaded).
     public void CreateMissingInstances()
     {
         if (ZDOMan.instance == null)

@@ -54,17 +54,8 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
 
-    public void ClaimOwnership()
-    {
-        if (IsValid())
-        {
-            m_zdo.SetOwner(ZNet.GetUID());
-        }
-    }
-
-    /// <summary>Detaches the ZDO: destroying the object afterwards leaves the ZDO in the world.</summary>
+    // Detaches the ZDO: destroying the object afterwards leaves the ZDO in the world.
     public void ResetZDO()
     {
         m_zdo = null;
@@ -82,9 +73,7 @@ public class ZNetView : MonoBehaviour
     public void Register<T, U, V>(string name, System.Action<long, T, U, V> f) =>
         m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T)args[0], (U)args[1], (V)args[2]);
 
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
-    /// <summary>Sends to the owner's view; with this session as owner it runs here, at once.</summary>
+    // Sends to the owner's view; with this session as owner it runs here, at once.
     public void InvokeRPC(string method, params object[] parameters)
     {
         if (!IsValid())

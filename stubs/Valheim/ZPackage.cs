@@ -22,34 +22,16 @@ public class ZPackage
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(float data) => m_writer.Write(data);
     public void Write(double data) => m_writer.Write(data);
-    public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
-
-    public void Write(byte[] data)
-    {
-        m_writer.Write(data.Length);
-        m_writer.Write(data);
-    }
 
     public void Write(ZDOID id)
     {
         m_writer.Write(id.UserID);
         m_writer.Write(id.ID);
-    }
-
-    public void Write(Vector3 v)
-    {
-        m_writer.Write(v.x);
-        m_writer.Write(v.y);
-        m_writer.Write(v.z);
     }
 
     public void Write(Vector2i v)
@@ -59,14 +41,9 @@ public class ZPackage
     }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
-    public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(m_reader.ReadInt32(), m_reader.ReadInt32());
 }

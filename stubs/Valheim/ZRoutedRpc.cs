@@ -15,14 +15,8 @@ public class ZRoutedRpc
         instance = this;
     }
 
-    public void Register(string name, System.Action<long> f) =>
-        m_functions[name.GetStableHashCode()] = (sender, args) => f(sender);
-
     public void Register<T>(string name, System.Action<long, T> f) =>
         m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T)args[0]);
-
-    public void Register<T, U>(string name, System.Action<long, T, U> f) =>
-        m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T)args[0], (U)args[1]);
 
     public long GetServerPeerID() => ZNet.GetUID();
 

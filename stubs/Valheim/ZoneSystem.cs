@@ -14,7 +14,7 @@ public class ZoneSystem : MonoBehaviour
         instance = this;
     }
 
-    /// <summary>The height of the floor below the point (looking from one metre above it).</summary>
+    // The height of the floor below the point (looking from one metre above it).
     public bool FindFloor(Vector3 p, out float height)
     {
         if (m_floorMask == 0)
@@ -34,6 +34,4 @@ public class ZoneSystem : MonoBehaviour
         }
         return count > 0;
     }
-
-    public bool IsZoneLoaded(Vector3 point) => true;
 }

@@ -25,8 +25,8 @@ namespace ValheimStandIn
             AddSaddle(lox);
         }
 
-        /// <summary>A creature: ZNetView, Rigidbody, collider, Humanoid, MonsterAI and (when tameable) Tameable,
-        /// with a body model and a head under "Visual/Armature".</summary>
+        // A creature: ZNetView, Rigidbody, collider, Humanoid, MonsterAI and (when tameable) Tameable, with a
+        // body model and a head under "Visual/Armature".
         public static GameObject Creature(string name, string token, Character.Faction faction, Vector3 size, bool tameable = true)
         {
             GameObject prefab = Prefab(name, "character");
@@ -50,20 +50,18 @@ namespace ValheimStandIn
             return prefab;
         }
 
-        /// <summary>A young of the adult (growing up into it); the adult breeds it within the check range.</summary>
+        // A young of the adult (growing up into it); the adult breeds it within the check range.
         private static void Young(GameObject adult, string name, string token, float checkRange)
         {
             BoxCollider box = adult.GetComponent<BoxCollider>();
             Humanoid adultCharacter = adult.GetComponent<Humanoid>();
             GameObject young = Creature(name, token, adultCharacter.m_faction, box.size * 0.5f);
             young.AddComponent<Growup>().m_grownPrefab = adult;
-            Procreation procreation = adult.AddComponent<Procreation>();
-            procreation.m_totalCheckRange = checkRange;
-            procreation.m_offspring = young;
+            adult.AddComponent<Procreation>().m_totalCheckRange = checkRange;
         }
 
-        /// <summary>The lox's saddle: an inactive Sadle child with a collider and a skinned renderer whose
-        /// bones include "Mount"; the Tameable takes the saddle item.</summary>
+        // The lox's saddle: an inactive Sadle child with a collider and a skinned renderer whose bones
+        // include "Mount"; the Tameable takes the saddle item.
         private static void AddSaddle(GameObject lox)
         {
             GameObject armature = lox.transform.Find("Visual/Armature").gameObject;

@@ -13,7 +13,6 @@ namespace ValheimStandIn
 
         public static int Layer(string name) => Mathf.Max(0, LayerMask.NameToLayer(name));
 
-        /// <summary>One shared material per name.</summary>
         public static Material Mat(string name)
         {
             if (!s_materials.TryGetValue(name, out Material material) || !material)
@@ -23,7 +22,7 @@ namespace ValheimStandIn
             return material;
         }
 
-        /// <summary>A small blank icon, shared by every vanilla item, piece and map button.</summary>
+        // A small blank icon, shared by every vanilla item, piece and map button.
         public static Sprite Icon()
         {
             if (!s_icon)
@@ -41,7 +40,7 @@ namespace ValheimStandIn
             return prefab;
         }
 
-        /// <summary>A child (parented before any component is added, so nothing of it runs).</summary>
+        // A child (parented before any component is added, so nothing of it runs).
         public static GameObject Child(GameObject parent, string name, Vector3 localPosition, bool active = true)
         {
             GameObject child = new GameObject(name) { layer = parent.layer };
@@ -51,7 +50,7 @@ namespace ValheimStandIn
             return child;
         }
 
-        /// <summary>A child with a box mesh of the size and renderer materials of the names.</summary>
+        // A child with a box mesh of the size and renderer materials of the names.
         public static GameObject Model(GameObject parent, string name, Vector3 size, params string[] materials)
         {
             GameObject model = Child(parent, name, Vector3.zero);
@@ -103,7 +102,6 @@ namespace ValheimStandIn
             return requirements;
         }
 
-        /// <summary>A UI object: a RectTransform at the position, of the size.</summary>
         public static RectTransform UI(Transform parent, string name, Vector2 position, Vector2 size)
         {
             GameObject go = new GameObject(name, typeof(RectTransform));

@@ -46,11 +46,9 @@ namespace ValheimStandIn
 
         public static void AddNetPrefab(GameObject prefab) => s_scene.m_prefabs.Add(prefab);
 
-        public static void AddToHammer(GameObject piece) => s_hammerTable.m_pieces.Add(piece);
-
         public static ItemDrop GetItem(string name) => s_db.GetItemPrefab(name).GetComponent<ItemDrop>();
 
-        /// <summary>An item: ZNetView, Rigidbody, collider, ItemDrop and a "model" child.</summary>
+        // An item: ZNetView, Rigidbody, collider, ItemDrop and a "model" child.
         public static ItemDrop Item(string name, ItemDrop.ItemData.ItemType type, int maxStack, float weight, string material = null)
         {
             GameObject prefab = Prefab(name, "item");
@@ -91,7 +89,6 @@ namespace ValheimStandIn
             shared.m_maxQuality = 3;
             shared.m_variants = 2;
             shared.m_useDurability = true;
-            shared.m_maxDurability = 200f;
             shared.m_animationState = ItemDrop.ItemData.AnimationState.Shield;
             shared.m_movementModifier = -0.05f;
             shared.m_blockStaminaModifier = 0.1f;
@@ -108,7 +105,7 @@ namespace ValheimStandIn
             shared.m_timedBlockBonus = 2f;
             shared.m_blockAdrenaline = 1f;
             shared.m_perfectBlockAdrenaline = 2f;
-            shared.m_damageModifiers.Add(new HitData.DamageModPair { m_type = HitData.DamageType.Pierce, m_modifier = HitData.DamageModifier.Resistant });
+            shared.m_damageModifiers.Add(new HitData.DamageModPair());
             GameObject attach = Model(shield.gameObject, "attach", new Vector3(0.6f, 0.8f, 0.1f), "shield_wood_mat");
             attach.SetActive(false);
             GameObject back = Model(shield.gameObject, "attach_back", new Vector3(0.6f, 0.8f, 0.1f), "shield_wood_mat");
@@ -132,7 +129,7 @@ namespace ValheimStandIn
             hammer.m_itemData.m_shared.m_animationState = ItemDrop.ItemData.AnimationState.OneHanded;
         }
 
-        /// <summary>A piece: ZNetView, Piece and WearNTear, built with the hammer at a station.</summary>
+        // A piece: ZNetView, Piece and WearNTear, built with the hammer at a station.
         public static Piece AddPiece(string name, string token, string station, float health, params (string item, int amount, int perLevel)[] resources)
         {
             GameObject prefab = Prefab(name, "piece");
@@ -157,7 +154,6 @@ namespace ValheimStandIn
             Piece extension = AddPiece("forge_ext1", "$piece_forgecooler", "forge", 400f, ("Iron", 4, 1));
             Model(extension.gameObject, "New", new Vector3(1f, 1f, 1f), "forge_ext_mat");
             StationExtension link = extension.gameObject.AddComponent<StationExtension>();
-            link.m_craftingStation = s_scene.GetPrefab("forge").GetComponent<CraftingStation>();
             GameObject beam = Prefab("vfx_ExtensionConnection", "Default");
             Model(beam, "beam", new Vector3(0.05f, 0.05f, 1f), "extension_beam_mat").transform.localPosition = new Vector3(0f, 0f, 0.5f);
             link.m_connectionPrefab = beam;
@@ -168,16 +164,13 @@ namespace ValheimStandIn
             AddRecipe("Recipe_Hammer", GetItem("Hammer"), "piece_workbench", 1, ("Wood", 3, 1));
         }
 
-        /// <summary>A crafting station with its area marker (a circle with particles below it).</summary>
+        // A crafting station with its area marker (a circle with particles below it).
         private static void Station(string name, string token, float radius, params (string item, int amount, int perLevel)[] resources)
         {
             Piece piece = AddPiece(name, token, null, 1000f, resources);
             Model(piece.gameObject, "New", new Vector3(2f, 1f, 1f), name + "_mat");
             Box(piece.gameObject, new Vector3(2f, 1f, 1f), new Vector3(0f, 0.5f, 0f));
             CraftingStation station = piece.gameObject.AddComponent<CraftingStation>();
-            station.m_name = token;
-            station.m_icon = Icon();
-            station.m_rangeBuild = radius;
             GameObject marker = Child(piece.gameObject, "AreaMarker", Vector3.zero, false);
             CircleProjector circle = marker.AddComponent<CircleProjector>();
             circle.m_radius = radius;
@@ -245,8 +238,8 @@ namespace ValheimStandIn
             armorStand.gameObject.AddComponent<ArmorStand>();
         }
 
-        /// <summary>A wall or floor with New, Worn (inactive) and Broken (inactive) models, each a mesh and its
-        /// "lod" under a LOD group, a root box collider, a Destruction object and corner snap points.</summary>
+        // A wall or floor with New, Worn (inactive) and Broken (inactive) models, each a mesh and its "lod"
+        // under a LOD group, a root box collider, a Destruction object and corner snap points.
         private static void StatePiece(string name, string token, float health, Vector3 size, string material, params (string item, int amount, int perLevel)[] resources)
         {
             Piece piece = AddPiece(name, token, "piece_workbench", health, resources);
@@ -292,7 +285,7 @@ namespace ValheimStandIn
         {
             Piece piece = AddPiece(name, token, "piece_workbench", 400f, ("Wood", 20, 1));
             Model(piece.gameObject, "New", new Vector3(2f, 3f, 0.5f), name + "_mat");
-            piece.gameObject.AddComponent<TeleportWorld>().m_name = token;
+            piece.gameObject.AddComponent<TeleportWorld>();
         }
 
         private static void Stand(string name, string token, Vector3 size, Vector3 attach)
@@ -300,11 +293,10 @@ namespace ValheimStandIn
             Piece piece = AddPiece(name, token, "piece_workbench", 100f, ("Wood", 1, 1));
             Model(piece.gameObject, "New", size, "itemstand_mat");
             ItemStand stand = piece.gameObject.AddComponent<ItemStand>();
-            stand.m_name = token;
             stand.m_attachOther = Child(piece.gameObject, "attach", attach).transform;
         }
 
-        /// <summary>The harpoon's pull: its start effect holds the rope line that leash ropes copy.</summary>
+        // The harpoon's pull: its start effect holds the rope line that leash ropes copy.
         private static void BuildEffects()
         {
             GameObject vfx = Prefab("vfx_Harpooned", "Default");
@@ -319,12 +311,11 @@ namespace ValheimStandIn
             s_scene.m_nonNetViewPrefabs.Add(vfx);
             SE_Harpooned harpooned = ScriptableObject.CreateInstance<SE_Harpooned>();
             harpooned.name = "Harpooned";
-            harpooned.m_name = "$se_harpooned_name";
             harpooned.m_startEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = vfx, m_attach = true } };
             s_db.m_StatusEffects.Add(harpooned);
         }
 
-        /// <summary>The player: hands (VisEquipment bones), a head, the unarmed weapon.</summary>
+        // The player: hands (VisEquipment bones), a head, the unarmed weapon.
         private static void BuildPlayer()
         {
             GameObject prefab = Prefab("Player", "character");
@@ -338,8 +329,6 @@ namespace ValheimStandIn
             GameObject visual = Child(prefab, "Visual", Vector3.zero);
             VisEquipment equipment = prefab.AddComponent<VisEquipment>();
             equipment.m_leftHand = Child(visual, "LeftHand", new Vector3(-0.35f, 1f, 0.2f)).transform;
-            equipment.m_rightHand = Child(visual, "RightHand", new Vector3(0.35f, 1f, 0.2f)).transform;
-            equipment.m_backShield = Child(visual, "BackShield", new Vector3(0f, 1.3f, -0.2f)).transform;
             player.m_visEquipment = equipment;
             player.m_head = Child(visual, "Head", new Vector3(0f, 1.7f, 0f)).transform;
             s_scene.m_prefabs.Add(prefab);

@@ -12,7 +12,7 @@ namespace ValheimStandIn
         public static GameObject Main { get; private set; }
         public static GameObject Terrain { get; private set; }
 
-        /// <summary>Boots the game once; later calls do nothing.</summary>
+        // Boots the game once; later calls do nothing.
         public static void Boot()
         {
             if (Main)
@@ -43,7 +43,7 @@ namespace ValheimStandIn
             player.SetLocalPlayer();
         }
 
-        /// <summary>Flat ground with its top at y = 0, on the terrain layer.</summary>
+        // Flat ground with its top at y = 0, on the terrain layer.
         private static void BuildTerrain()
         {
             Terrain = new GameObject("Terrain") { layer = Layer("terrain") };
@@ -91,7 +91,7 @@ namespace ValheimStandIn
         }
     }
 
-    /// <summary>Ends the frame for the game: presses of buttons and keys are released.</summary>
+    // Ends the frame for the game: presses of buttons and keys are released.
     public class FrameEnd : MonoBehaviour
     {
         private void LateUpdate()
