@@ -4,7 +4,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Character : MonoBehaviour, Hoverable
+public class Character : MonoBehaviour
 {
     public enum Faction
     {
@@ -161,7 +161,7 @@ public class Character : MonoBehaviour, Hoverable
         return box ? transform.TransformPoint(box.center) : transform.position + Vector3.up;
     }
 
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public virtual void Message(MessageHud.MessageType type, string msg)
     {
     }
 

@@ -18,7 +18,7 @@ public class MessageHud : MonoBehaviour
         instance = this;
     }
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    public void ShowMessage(MessageType type, string text)
     {
         text = Localization.instance.Localize(text);
         m_messages.Add(text);

@@ -42,7 +42,7 @@ public class Humanoid : Character
         }
     }
 
-    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public bool EquipItem(ItemDrop.ItemData item)
     {
         switch (item.m_shared.m_itemType)
         {
@@ -64,7 +64,7 @@ public class Humanoid : Character
         return true;
     }
 
-    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public void UnequipItem(ItemDrop.ItemData item)
     {
         if (item == null)
         {

@@ -13,7 +13,6 @@ public class Player : Humanoid
     public float m_dodgeSpeed = 6f;
     public float m_teleportDuration = 3f;
     [System.NonSerialized] public string m_playerName = "";
-    [System.NonSerialized] public CraftingStation m_currentStation;
     [System.NonSerialized] public Vector3 m_queuedDodgeDir;
     [System.NonSerialized] public float m_dodgeTimer;
     [System.NonSerialized] public bool m_teleporting;
@@ -154,16 +153,17 @@ public class Player : Humanoid
 
     public bool IsTeleporting() => m_teleporting;
 
-    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    // No crafting station is in use in this world.
+    public CraftingStation GetCurrentCraftingStation() => null;
 
     // No menu or chat window exists here, so the player always takes input.
     public bool TakeInput() => true;
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public override void Message(MessageHud.MessageType type, string msg)
     {
         if (this == m_localPlayer && MessageHud.instance)
         {
-            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+            MessageHud.instance.ShowMessage(type, msg);
         }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the game (Valheim): a byte package that really writes and reads its values.
 using System.IO;
-using UnityEngine;
 
 public class ZPackage
 {

@@ -25,9 +25,9 @@ namespace ValheimStandIn
             AddSaddle(lox);
         }
 
-        // A creature: ZNetView, Rigidbody, collider, Humanoid, MonsterAI and (when tameable) Tameable, with a
+        // A creature: ZNetView, Rigidbody, collider, Humanoid, MonsterAI and Tameable, with a
         // body model and a head under "Visual/Armature".
-        public static GameObject Creature(string name, string token, Character.Faction faction, Vector3 size, bool tameable = true)
+        public static GameObject Creature(string name, string token, Character.Faction faction, Vector3 size)
         {
             GameObject prefab = Prefab(name, "character");
             prefab.AddComponent<ZNetView>();
@@ -38,10 +38,7 @@ namespace ValheimStandIn
             character.m_faction = faction;
             character.m_health = 20f * size.y;
             prefab.AddComponent<MonsterAI>();
-            if (tameable)
-            {
-                prefab.AddComponent<Tameable>();
-            }
+            prefab.AddComponent<Tameable>();
             GameObject visual = Child(prefab, "Visual", Vector3.zero);
             Model(visual, "body", size, name.ToLowerInvariant() + "_mat").transform.localPosition = new Vector3(0f, size.y / 2f, 0f);
             GameObject armature = Child(visual, "Armature", Vector3.zero);

@@ -54,29 +54,21 @@ namespace ValheimStandIn
         public static GameObject Model(GameObject parent, string name, Vector3 size, params string[] materials)
         {
             GameObject model = Child(parent, name, Vector3.zero);
-            AddMesh(model, size, materials);
-            return model;
-        }
-
-        public static MeshRenderer AddMesh(GameObject go, Vector3 size, params string[] materials)
-        {
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = go.name, bounds = new Bounds(Vector3.zero, size) };
-            MeshRenderer renderer = go.AddComponent<MeshRenderer>();
+            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.zero, size) };
             Material[] slots = new Material[materials.Length];
             for (int i = 0; i < slots.Length; i++)
             {
                 slots[i] = Mat(materials[i]);
             }
-            renderer.sharedMaterials = slots;
-            return renderer;
+            model.AddComponent<MeshRenderer>().sharedMaterials = slots;
+            return model;
         }
 
-        public static BoxCollider Box(GameObject go, Vector3 size, Vector3 center)
+        public static void Box(GameObject go, Vector3 size, Vector3 center)
         {
             BoxCollider box = go.AddComponent<BoxCollider>();
             box.size = size;
             box.center = center;
-            return box;
         }
 
         public static GameObject SnapPoint(GameObject parent, string name, Vector3 localPosition)

@@ -1,7 +1,6 @@
 // Stand-in for the game (Valheim): the vanilla prefabs the plug-ins name, each with just the components
 // and children the code reads. Items go to ObjectDB and ZNetScene, pieces and creatures to ZNetScene,
 // the hammer's pieces to its piece table.
-using System.Collections.Generic;
 using UnityEngine;
 using static ValheimStandIn.Kit;
 
@@ -58,11 +57,9 @@ namespace ValheimStandIn
             ItemDrop drop = prefab.AddComponent<ItemDrop>();
             ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
             shared.m_name = "$item_" + name.ToLowerInvariant();
-            shared.m_description = shared.m_name + "_description";
             shared.m_itemType = type;
             shared.m_maxStackSize = maxStack;
             shared.m_weight = weight;
-            shared.m_icons = new[] { Icon() };
             drop.m_itemData.m_dropPrefab = prefab;
             Model(prefab, "model", new Vector3(0.3f, 0.15f, 0.3f), material ?? name.ToLowerInvariant() + "_mat");
             s_db.m_items.Add(prefab);
@@ -70,7 +67,7 @@ namespace ValheimStandIn
             return drop;
         }
 
-        public static Recipe AddRecipe(string name, ItemDrop item, string station, int level, params (string item, int amount, int perLevel)[] resources)
+        public static void AddRecipe(string name, ItemDrop item, string station, int level, params (string item, int amount, int perLevel)[] resources)
         {
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = name;
@@ -79,7 +76,6 @@ namespace ValheimStandIn
             recipe.m_minStationLevel = level;
             recipe.m_resources = Requirements(s_db, resources);
             s_db.m_recipes.Add(recipe);
-            return recipe;
         }
 
         private static void BuildEquipment()
@@ -116,7 +112,7 @@ namespace ValheimStandIn
             Model(saddle.gameObject, "Cube", new Vector3(1.2f, 0.4f, 1f), "saddle_lox_mat");
 
             Item("CapeLinen", ItemDrop.ItemData.ItemType.Utility, 1, 1f, "CapeLinen");
-            Kit.Mat("CapeLinen").SetFloat("_Style", 0f);
+            Mat("CapeLinen").SetFloat("_Style", 0f);
 
             ItemDrop unarmed = Item("PlayerUnarmed", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0f);
             unarmed.m_itemData.m_shared.m_animationState = ItemDrop.ItemData.AnimationState.Unarmed;
@@ -136,8 +132,6 @@ namespace ValheimStandIn
             prefab.AddComponent<ZNetView>();
             Piece piece = prefab.AddComponent<Piece>();
             piece.m_name = token;
-            piece.m_description = token + "_description";
-            piece.m_icon = Icon();
             piece.m_resources = Requirements(s_db, resources);
             GameObject stationPrefab = station != null ? s_scene.GetPrefab(station) : null;
             piece.m_craftingStation = stationPrefab ? stationPrefab.GetComponent<CraftingStation>() : null;
@@ -152,7 +146,6 @@ namespace ValheimStandIn
             Station("piece_workbench", "$piece_workbench", 20f, ("Wood", 10, 1));
             Station("forge", "$piece_forge", 20f, ("Wood", 4, 1), ("Iron", 6, 1));
             Piece extension = AddPiece("forge_ext1", "$piece_forgecooler", "forge", 400f, ("Iron", 4, 1));
-            Model(extension.gameObject, "New", new Vector3(1f, 1f, 1f), "forge_ext_mat");
             StationExtension link = extension.gameObject.AddComponent<StationExtension>();
             GameObject beam = Prefab("vfx_ExtensionConnection", "Default");
             Model(beam, "beam", new Vector3(0.05f, 0.05f, 1f), "extension_beam_mat").transform.localPosition = new Vector3(0f, 0f, 0.5f);
@@ -161,15 +154,12 @@ namespace ValheimStandIn
 
             AddRecipe("Recipe_ShieldWood", GetItem("ShieldWood"), "piece_workbench", 1, ("Wood", 10, 5), ("LeatherScraps", 4, 2));
             AddRecipe("Recipe_SaddleLox", GetItem("SaddleLox"), "forge", 2, ("LeatherScraps", 10, 0), ("Iron", 4, 0));
-            AddRecipe("Recipe_Hammer", GetItem("Hammer"), "piece_workbench", 1, ("Wood", 3, 1));
         }
 
         // A crafting station with its area marker (a circle with particles below it).
         private static void Station(string name, string token, float radius, params (string item, int amount, int perLevel)[] resources)
         {
             Piece piece = AddPiece(name, token, null, 1000f, resources);
-            Model(piece.gameObject, "New", new Vector3(2f, 1f, 1f), name + "_mat");
-            Box(piece.gameObject, new Vector3(2f, 1f, 1f), new Vector3(0f, 0.5f, 0f));
             CraftingStation station = piece.gameObject.AddComponent<CraftingStation>();
             GameObject marker = Child(piece.gameObject, "AreaMarker", Vector3.zero, false);
             CircleProjector circle = marker.AddComponent<CircleProjector>();
@@ -203,16 +193,15 @@ namespace ValheimStandIn
             StatePiece("iron_wall_1x1", "$piece_ironwall", 1500f, new Vector3(1f, 1f, 0.1f), "ironwall_mat", ("Iron", 2, 1));
             StatePiece("wood_floor_1x1", "$piece_woodfloor", 100f, new Vector3(1f, 0.1f, 1f), "woodfloor_mat", ("Wood", 1, 1));
 
-            Chest("piece_chest", "$piece_chestreinforced", 6, 4, "chest_reinforced_mat");
-            Chest("piece_chest_wood", "$piece_chestwood", 5, 2, "chest_wood_mat");
-            Chest("piece_chest_treasure", "$piece_chesttreasure", 4, 2, "BlackMetalChest_silver_mat");
-            Chest("piece_chest_blackmetal", "$piece_chestblackmetal", 6, 4, "BlackMetalChest_mat");
-            Kit.Mat("BlackMetalChest_mat").SetColor("_MetalColor", new Color(0.2f, 0.2f, 0.2f, 1f));
-            Kit.Mat("BlackMetalChest_silver_mat").SetColor("_MetalColor", new Color(0.8f, 0.8f, 0.8f, 1f));
+            // The plug-ins copy the first two chests' container setup and take the metal materials of the others.
+            Chest("piece_chest", "$piece_chestreinforced", 6, 4);
+            Chest("piece_chest_wood", "$piece_chestwood", 5, 2);
+            MetalChest("piece_chest_treasure", "$piece_chesttreasure", "BlackMetalChest_silver_mat");
+            MetalChest("piece_chest_blackmetal", "$piece_chestblackmetal", "BlackMetalChest_mat");
+            Mat("BlackMetalChest_mat").SetColor("_MetalColor", new Color(0.2f, 0.2f, 0.2f, 1f));
+            Mat("BlackMetalChest_silver_mat").SetColor("_MetalColor", new Color(0.8f, 0.8f, 0.8f, 1f));
 
             GameObject cart = Prefab("Cart", "vehicle");
-            cart.AddComponent<ZNetView>();
-            cart.AddComponent<Rigidbody>();
             Model(cart, "Cart", new Vector3(1.5f, 1f, 2.5f), "Cart_mat");
             s_scene.m_prefabs.Add(cart);
 
@@ -222,7 +211,6 @@ namespace ValheimStandIn
             crateContainer.m_name = "$ship_cargo";
             crateContainer.m_width = 8;
             crateContainer.m_height = 4;
-            crateContainer.m_autoDestroyEmpty = true;
             crate.AddComponent<LODGroup>();
             Model(crate, "crate", new Vector3(1f, 1f, 1f), "cargocrate_mat");
             Model(crate, "lod", new Vector3(1f, 1f, 1f), "cargocrate_mat");
@@ -231,11 +219,9 @@ namespace ValheimStandIn
             Portal("portal_wood", "$piece_portal");
             Portal("portal_stone", "$piece_portal_stone");
 
-            Stand("itemstand", "$piece_itemstand", new Vector3(0.5f, 0.5f, 0.1f), new Vector3(0f, 0f, 0.1f));
-            Stand("itemstandh", "$piece_itemstandh", new Vector3(0.5f, 0.1f, 0.5f), new Vector3(0f, 0.1f, 0f));
-            Piece armorStand = AddPiece("ArmorStand", "$piece_armorstand", "piece_workbench", 100f, ("Wood", 8, 1));
-            Model(armorStand.gameObject, "New", new Vector3(0.6f, 1.8f, 0.4f), "armorstand_mat");
-            armorStand.gameObject.AddComponent<ArmorStand>();
+            Stand("itemstand", "$piece_itemstand", new Vector3(0f, 0f, 0.1f));
+            Stand("itemstandh", "$piece_itemstandh", new Vector3(0f, 0.1f, 0f));
+            AddPiece("ArmorStand", "$piece_armorstand", "piece_workbench", 100f, ("Wood", 8, 1)).gameObject.AddComponent<ArmorStand>();
         }
 
         // A wall or floor with New, Worn (inactive) and Broken (inactive) models, each a mesh and its "lod"
@@ -258,9 +244,7 @@ namespace ValheimStandIn
             wear.m_new = states[0];
             wear.m_worn = states[1];
             wear.m_broken = states[2];
-            GameObject destruction = Child(prefab, "Destruction", Vector3.zero, false);
-            Model(destruction, "fragment", size * 0.5f, material);
-            wear.m_fragmentRoots = new[] { destruction };
+            Model(Child(prefab, "Destruction", Vector3.zero, false), "fragment", size * 0.5f, material);
             Vector3 half = size / 2f;
             SnapPoint(prefab, "$hud_snappoint_corner 1", new Vector3(-half.x, -half.y, -half.z));
             SnapPoint(prefab, "$hud_snappoint_corner 2", new Vector3(half.x, -half.y, half.z));
@@ -268,12 +252,9 @@ namespace ValheimStandIn
             SnapPoint(prefab, "$hud_snappoint_corner 4", new Vector3(half.x, half.y, -half.z));
         }
 
-        private static void Chest(string name, string token, int width, int height, string material)
+        private static void Chest(string name, string token, int width, int height)
         {
-            Piece piece = AddPiece(name, token, "piece_workbench", 400f, ("Wood", 10, 1));
-            Model(piece.gameObject, "New", new Vector3(1.2f, 0.8f, 0.8f), material);
-            Box(piece.gameObject, new Vector3(1.2f, 0.8f, 0.8f), new Vector3(0f, 0.4f, 0f));
-            Container container = piece.gameObject.AddComponent<Container>();
+            Container container = AddPiece(name, token, "piece_workbench", 400f, ("Wood", 10, 1)).gameObject.AddComponent<Container>();
             container.m_name = token;
             container.m_bkg = Icon();
             container.m_width = width;
@@ -281,17 +262,19 @@ namespace ValheimStandIn
             container.m_checkGuardStone = true;
         }
 
-        private static void Portal(string name, string token)
+        private static void MetalChest(string name, string token, string material)
         {
-            Piece piece = AddPiece(name, token, "piece_workbench", 400f, ("Wood", 20, 1));
-            Model(piece.gameObject, "New", new Vector3(2f, 3f, 0.5f), name + "_mat");
-            piece.gameObject.AddComponent<TeleportWorld>();
+            Model(AddPiece(name, token, "piece_workbench", 400f, ("Wood", 10, 1)).gameObject, "New", new Vector3(1.2f, 0.8f, 0.8f), material);
         }
 
-        private static void Stand(string name, string token, Vector3 size, Vector3 attach)
+        private static void Portal(string name, string token)
+        {
+            AddPiece(name, token, "piece_workbench", 400f, ("Wood", 20, 1)).gameObject.AddComponent<TeleportWorld>();
+        }
+
+        private static void Stand(string name, string token, Vector3 attach)
         {
             Piece piece = AddPiece(name, token, "piece_workbench", 100f, ("Wood", 1, 1));
-            Model(piece.gameObject, "New", size, "itemstand_mat");
             ItemStand stand = piece.gameObject.AddComponent<ItemStand>();
             stand.m_attachOther = Child(piece.gameObject, "attach", attach).transform;
         }
@@ -301,7 +284,7 @@ namespace ValheimStandIn
         {
             GameObject vfx = Prefab("vfx_Harpooned", "Default");
             LineRenderer line = Child(vfx, "line", Vector3.zero).AddComponent<LineRenderer>();
-            Material rope = Kit.Mat("harpoon_rope_mat");
+            Material rope = Mat("harpoon_rope_mat");
             rope.mainTexture = new Texture2D(4, 4) { name = "rope_tex" };
             rope.SetTexture("_BumpMap", new Texture2D(4, 4) { name = "rope_normal" });
             line.sharedMaterial = rope;
