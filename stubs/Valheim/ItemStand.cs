@@ -79,9 +79,6 @@ public class ItemStand : MonoBehaviour
 
 public class ArmorStand : MonoBehaviour
 {
-    // Patched by name (nameof(CanAttach)): one overload. Wearable items only.
-    public bool CanAttach(ItemDrop.ItemData item) =>
-        item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ||
-        item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon ||
-        item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility;
+    // Patched by name (nameof(CanAttach)): one overload. Items with a model to show ("attach"), as on item stands.
+    public bool CanAttach(ItemDrop.ItemData item) => item.m_dropPrefab && item.m_dropPrefab.transform.Find("attach");
 }

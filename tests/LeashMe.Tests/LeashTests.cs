@@ -163,10 +163,10 @@ namespace LeashMe.Tests
             {
                 ResetPlayer();
                 EquipLeash(1);
-                Tameable tame = Lead("Boar", new Vector3(0f, 0f, 3f));
+                Tameable[] tames = { Lead("Boar", new Vector3(0f, 0f, 3f)), Lead("Hen", new Vector3(1f, 0f, 3f)) };
                 release();
                 Host.Frame();
-                Assert.True(Holder(tame).IsNone());
+                Assert.All(tames, t => Assert.True(Holder(t).IsNone()));
             }
             Assert.NotNull(Player.m_hiddenLeftItem);
 
@@ -261,6 +261,11 @@ namespace LeashMe.Tests
                 Assert.Equal(moves, boar.m_character.m_moveDir != Vector3.zero);
                 Assert.Equal(runs, boar.m_character.m_run);
             }
+            // A 5 m radius stops at 8 m and would run only beyond 11 m: the run distance stays at 10 m.
+            boar.GetComponent<BoxCollider>().size = new Vector3(10f, 1f, 10f);
+            boar.transform.position = Vector3.forward * 10.5f;
+            Host.Frame();
+            Assert.True(boar.m_character.m_moveDir != Vector3.zero && boar.m_character.m_run);
 
             boar.Command(Other());
             Assert.Equal(Player.gameObject, boar.m_monsterAI.GetFollowTarget());

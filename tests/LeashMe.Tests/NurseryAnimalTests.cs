@@ -78,12 +78,16 @@ namespace LeashMe.Tests
             Assert.All(holders, h => Assert.True(closest[Array.IndexOf(piglets, h)] <= 2.5f));
             Character fourth = piglets.Except(holders).Single();
 
+            float[] farthest = new float[holders.Length];
             for (int f = 0; f < 40f / Host.FrameTime; f++)
             {
                 Host.Frame();
-                Assert.All(holders, h => Assert.True(FromCenter(h) <= 5.1f));
+                for (int i = 0; i < holders.Length; i++)
+                    farthest[i] = Mathf.Max(farthest[i], FromCenter(holders[i]));
                 Assert.True(Idles(fourth));
             }
+            // They roam: each goes out beyond its arrival distance, but never farther than 5 m.
+            Assert.All(farthest, d => Assert.InRange(d, 2.5f, 5.1f));
             Assert.All(holders, h => Assert.True(Holds(station, h)));
             Assert.All(holders, h => Assert.Equal(new[] { station.Number, station.Generation },
                 new[] { Member(h), h.m_nview.GetZDO().GetInt(NurseryStation.MemberGenerationKey) }));

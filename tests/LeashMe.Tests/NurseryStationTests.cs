@@ -42,8 +42,8 @@ namespace LeashMe.Tests
         private static bool[] Shown(Container nursery) =>
             nursery.GetComponentsInChildren<CircleProjector>(true).Select(c => c.gameObject.activeSelf).ToArray();
 
-        private static int Beams() =>
-            Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == "vfx_ExtensionConnection(Clone)");
+        private static Transform[] Beams() =>
+            Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == "vfx_ExtensionConnection(Clone)").ToArray();
 
         /// <summary>N4: the server numbers the nurseries 1, 2, then 3 even after one of the first two is gone.</summary>
         [Fact]
@@ -116,8 +116,9 @@ namespace LeashMe.Tests
                 "[<color=yellow><b>N</b></color>] Show areas (15 s)" }, nursery.GetHoverText().Split('\n'));
             float breed = ZNetScene.instance.GetPrefab("Boar").GetComponent<Procreation>().m_totalCheckRange + 5f;
             Assert.Equal(new[] { 30f, breed, 5f }, nursery.GetComponentsInChildren<CircleProjector>(true).Select(c => c.m_radius));
+            Host.Run(0.4f);
             Assert.Equal(new[] { true, true, true }, Shown(nursery));
-            Host.Run(0.6f);
+            Host.Run(0.2f);
             Assert.Equal(new[] { false, false, false }, Shown(nursery));
             ZInput.PressKey(KeyCode.N);
             nursery.GetHoverText();
@@ -129,29 +130,31 @@ namespace LeashMe.Tests
             Assert.Equal(new[] { "Nursery Beacon ( $piece_container_empty )", OpenPrompt }, empty.GetHoverText().Split('\n'));
             Assert.DoesNotContain(true, Shown(empty));
 
-            GameObject piglet = Spawn("Boar_piggy", new Vector3(5f, 0f, 20f), true);
-            m_spawned.Add(piglet);
-            m_spawned.Add(Spawn("Boar_piggy", new Vector3(-5f, 0f, 20f), true));
+            GameObject[] piglets = { Spawn("Boar_piggy", new Vector3(5f, 0f, 20f), true), Spawn("Boar_piggy", new Vector3(-5f, 0f, 20f), true) };
+            m_spawned.AddRange(piglets);
+            bool Reaches(Transform beam, GameObject animal) => Vector3.Distance(beam.position, nursery.transform.position) < 0.01f &&
+                Vector3.Distance(beam.TransformPoint(Vector3.forward), animal.GetComponent<Character>().GetCenterPoint()) < 0.01f;
             NurseryStation station = nursery.GetComponent<NurseryStation>();
             for (int i = 0; i < 500 && station.Occupied < 2; i++)
                 Host.Frame();
             Assert.False(nursery.Interact(Support.Player, false, true));
-            Host.Frame();
-            Assert.Equal(2, Beams());
-            Host.Run(10.2f);
-            Assert.Equal(0, Beams());
-            piglet.GetComponent<Tameable>().GetHoverText();
-            Host.Frame();
-            Assert.Equal(1, Beams());
-            Host.Run(0.6f);
-            Assert.Equal(0, Beams());
+            Host.Run(9.8f);
+            Assert.Equal(2, Beams().Length);
+            Assert.All(piglets, p => Assert.Contains(Beams(), b => Reaches(b, p)));
+            Host.Run(0.4f);
+            Assert.Empty(Beams());
+            piglets[0].GetComponent<Tameable>().GetHoverText();
+            Host.Run(0.4f);
+            Assert.True(Reaches(Assert.Single(Beams()), piglets[0]));
+            Host.Run(0.2f);
+            Assert.Empty(Beams());
 
             nursery.m_privacy = Container.PrivacySetting.Private;
             nursery.GetComponent<Piece>().SetCreator(Game.instance.GetPlayerProfile().GetPlayerID() + 1);
             Assert.False(nursery.Interact(Support.Player, false, true));
             Assert.Equal("$msg_cantopen", LastMessage);
             Host.Frame();
-            Assert.Equal(0, Beams());
+            Assert.Empty(Beams());
         }
 
         /// <summary>Each species' food up to that species' limit, only the stored item tops up, and only to the limit.</summary>

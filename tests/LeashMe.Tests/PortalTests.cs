@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using LeashMe.Example;
 using UnityEngine;
 using Xunit;
@@ -110,10 +111,17 @@ namespace LeashMe.Tests
             }
         }
 
+        private static bool? s_teleportResult;
+
+        private static void TeleportResult(bool __result) => s_teleportResult = __result;
+
         /// <summary>The wood portal refuses a leashed lox, asksvin or moose, also while the lox's leash is pending; the stone portal takes a lox along.</summary>
         [Fact]
         public void OnlyTheWoodPortalRefusesLargeAnimals()
         {
+            // Records what TeleportTo returns to the portal's Teleport.
+            Harmony harmony = new Harmony(nameof(PortalTests));
+            harmony.Patch(AccessTools.Method(typeof(Player), nameof(Player.TeleportTo)), postfix: new HarmonyMethod(typeof(PortalTests), nameof(TeleportResult)));
             try
             {
                 foreach (string large in new[] { "Lox", "Asksvin", "Moose" })
@@ -121,7 +129,9 @@ namespace LeashMe.Tests
                     TeleportWorld wood = Portal("portal_wood");
                     Lead(large);
                     Assert.Single(Links());
+                    s_teleportResult = null;
                     wood.Teleport(Player);
+                    Assert.False(s_teleportResult);
                     Assert.False(Player.IsTeleporting());
                     Assert.Equal(TooSmall, LastMessage);
                     CleanUp(large);
@@ -135,12 +145,15 @@ namespace LeashMe.Tests
                 Host.Frame();
                 Assert.Empty(Links());
                 MessageHud.instance.m_messages.Clear();
+                s_teleportResult = null;
                 portal.Teleport(Player);
+                Assert.False(s_teleportResult);
                 Assert.False(Player.IsTeleporting());
                 Assert.Equal(TooSmall, LastMessage);
             }
             finally
             {
+                harmony.UnpatchAll(harmony.Id);
                 CleanUp("Lox", "Asksvin", "Moose");
             }
 
@@ -168,9 +181,12 @@ namespace LeashMe.Tests
         public void AnimalsOwnedElsewhereAreLostAtTheJump()
         {
             TeleportWorld portal = Portal("portal_wood");
+            // A loss of an earlier test more than 4 s ago is not merged into this one's message.
+            Host.Run(4.1f);
             Tameable[] boars = Lead("Boar", "Boar");
             ZDO owned = boars[0].m_nview.GetZDO();
             boars[1].m_nview.GetZDO().SetOwner(ZNet.GetUID() + 1);
+            int messages = MessageHud.instance.m_messages.Count;
             try
             {
                 portal.Teleport(Player);
@@ -179,7 +195,7 @@ namespace LeashMe.Tests
                 Assert.Equal(Player.GetZDOID(), LeashLink.GetHolder(InstanceOf(owned).GetComponent<Tameable>()));
                 Assert.True(boars[1]);
                 Assert.Single(Links());
-                Assert.Contains("Boar is no longer leashed.", MessageHud.instance.m_messages);
+                Assert.Equal(new[] { "Boar is no longer leashed." }, MessageHud.instance.m_messages.Skip(messages));
             }
             finally
             {

@@ -50,7 +50,7 @@ namespace LeashMe.Tests
         public void LeashOnStandsShowsItsPoseAndTheCommandSetsIt()
         {
             Host.Start();
-            ItemStand[] stands = { Stand("itemstandh", -2f), Stand("itemstandh", 0f), Stand("itemstand", 2f) };
+            ItemStand[] stands = { Stand("itemstandh", -2f), Stand("itemstandh", 0f), Stand("itemstand", 2f), Stand("itemstand", 4f) };
             try
             {
                 foreach (ItemStand stand in stands)
@@ -59,14 +59,15 @@ namespace LeashMe.Tests
                 Assert.Equal((true, false), Shown(stands[0]));
                 Assert.Equal((true, false), Shown(stands[1]));
                 Assert.Equal((false, true), Shown(stands[2]));
+                Assert.Equal((false, true), Shown(stands[3]));
 
                 Assert.Equal(new[] { "floor coil: pos -0.140 0.000 -0.125, rot 0 270 0, scale 2.50, stretch 1.00 1.00 1.00", "floor coil: 2 leash stands." },
                     Type("leashme_stand floor coil"));
-                Assert.Equal(new[] { "wall hanging: pos 0.100 0.000 0.000, rot 0 90 0, scale 1.50, stretch 1.00 2.00 1.00", "wall hanging: 1 leash stands." },
+                Assert.Equal(new[] { "wall hanging: pos 0.100 0.000 0.000, rot 0 90 0, scale 1.50, stretch 1.00 2.00 1.00", "wall hanging: 2 leash stands." },
                     Type("leashme_stand wall hanging 0.1 0 0 0 90 0 1.5 1 2 1"));
-                Transform hanging = stands[2].m_visualItem.transform.Find("hanging");
-                Assert.Equal(new Vector3(1f, 2f, 1f), hanging.localScale);
-                Assert.Equal(Vector3.one * 1.5f, hanging.GetChild(0).localScale);
+                foreach (Transform hanging in stands.Skip(2).Select(s => s.m_visualItem.transform.Find("hanging")))
+                    Assert.Equal((new Vector3(1f, 2f, 1f), Vector3.one * 1.5f, new Vector3(0.1f, 0f, 0f)),
+                        (hanging.localScale, hanging.GetChild(0).localScale, hanging.GetChild(0).localPosition));
             }
             finally
             {
@@ -91,7 +92,7 @@ namespace LeashMe.Tests
                 ArmorStand stand = armor.GetComponent<ArmorStand>();
                 Assert.False(stand.CanAttach(Item(LeashItem.PrefabName)));
                 Assert.False(stand.CanAttach(Item(PackSaddleItem.PrefabName)));
-                Assert.True(stand.CanAttach(Item("CapeLinen")));
+                Assert.True(stand.CanAttach(Item("ShieldWood")));
             }
             finally
             {
@@ -134,8 +135,9 @@ namespace LeashMe.Tests
             try
             {
                 Assert.Equal("Placeholders: crate_wood, linen, linen_dark, leash_leather", Type("leashme_mat").Single());
-                Assert.Matches(@"^find cape: [1-9]\d* materials, see BepInEx log\.$", Type("leashme_mat find cape").Single());
-                Assert.Contains("CapeLinen [Standard] x", Jotunn.Logger.Entries.Last().Text);
+                string found = Type("leashme_mat find cape").Single(), log = Jotunn.Logger.Entries.Last().Text;
+                Assert.Contains("CapeLinen [Standard] x", log);
+                Assert.Equal($"find cape: {log.Split(", ").Length} materials, see BepInEx log.", found);
                 Assert.Equal("CapeLinen: CapeLinen [Standard]", Type("leashme_mat linen CapeLinen").Single());
 
                 Assert.Equal($"linen: CapeLinen/CapeLinen [Standard] ({n} materials).", Type("leashme_mat linen CapeLinen CapeLinen").Single());

@@ -50,10 +50,10 @@ namespace LeashMe.Tests
                 Localization.instance.SetupLanguage("English");
             }
 
-            // Pack saddle: the lox saddle's station and level, own resources, parts at the ground offset.
+            // Pack saddle: a clone of the lox saddle (its weight), that saddle's station and level, own resources, parts at the ground offset.
             Recipe saddle = RecipeOf("SaddleLox"), pack = RecipeOf(PackSaddleItem.PrefabName);
-            Assert.Equal((saddle.m_craftingStation, saddle.m_minStationLevel, "BlackMetal 10, LeatherScraps 20, LinenThread 10, Wood 20", 1),
-                (pack.m_craftingStation, pack.m_minStationLevel, Costs(pack.m_resources), Shared(PackSaddleItem.PrefabName).m_maxQuality));
+            Assert.Equal((saddle.m_craftingStation, saddle.m_minStationLevel, "BlackMetal 10, LeatherScraps 20, LinenThread 10, Wood 20", 1, Shared("SaddleLox").m_weight),
+                (pack.m_craftingStation, pack.m_minStationLevel, Costs(pack.m_resources), Shared(PackSaddleItem.PrefabName).m_maxQuality, Shared(PackSaddleItem.PrefabName).m_weight));
             Assert.All(new[] { "attach", "collider" }, n => Assert.True(PackSaddleItem.Prefab.transform.Find(n).localPosition == new Vector3(0f, -0.16f, -0.4f)));
 
             // Cargo crate: only the crate visual as child, no LOD group.
