@@ -97,7 +97,6 @@ namespace Jotunn.Managers
             PrefabManager.Instance.AddPrefab(prefab);
             if (!db.m_items.Contains(prefab))
                 db.m_items.Add(prefab);
-            db.m_itemByHash[prefab.name.GetStableHashCode()] = prefab;
             Recipe recipe = customItem.Recipe?.Recipe;
             if (recipe && !db.m_recipes.Contains(recipe))
                 db.m_recipes.Add(recipe);

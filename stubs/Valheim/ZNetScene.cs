@@ -1,6 +1,7 @@
 // Stand-in for the game (Valheim): the networked prefabs and the loaded instances. Every area counts
 // as loaded, so each frame an instance is made for every ZDO that has none.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class ZNetScene : MonoBehaviour
@@ -9,7 +10,6 @@ public class ZNetScene : MonoBehaviour
 
     public List<GameObject> m_prefabs = new List<GameObject>();
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
-    [System.NonSerialized] public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     [System.NonSerialized] public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     private readonly HashSet<ZDO> m_failed = new HashSet<ZDO>();
     private readonly List<ZDO> m_missing = new List<ZDO>();
@@ -17,45 +17,21 @@ public class ZNetScene : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        foreach (GameObject prefab in m_prefabs)
-        {
-            m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-        }
-        foreach (GameObject prefab in m_nonNetViewPrefabs)
-        {
-            m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-        }
     }
 
-    // Registers a networked prefab (by name hash), as Jotunn's PrefabManager does.
+    // Registers a networked prefab, as Jotunn's PrefabManager does.
     public void AddPrefab(GameObject prefab)
     {
         if (!m_prefabs.Contains(prefab))
         {
             m_prefabs.Add(prefab);
         }
-        m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
 
-    public GameObject GetPrefab(int hash)
-    {
-        if (m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab)
-        {
-            return prefab;
-        }
-        // A prefab added straight to m_prefabs is found by its name and remembered.
-        foreach (GameObject candidate in m_prefabs)
-        {
-            if (candidate && candidate.name.GetStableHashCode() == hash)
-            {
-                m_namedPrefabs[hash] = candidate;
-                return candidate;
-            }
-        }
-        return null;
-    }
+    public GameObject GetPrefab(int hash) =>
+        m_prefabs.Concat(m_nonNetViewPrefabs).FirstOrDefault(prefab => prefab && prefab.name.GetStableHashCode() == hash);
 
     public GameObject FindInstance(ZDOID id)
     {
