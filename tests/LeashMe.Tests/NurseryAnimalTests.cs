@@ -16,13 +16,7 @@ namespace LeashMe.Tests
 
         public NurseryAnimalTests() => Host.Start();
 
-        public void Dispose()
-        {
-            foreach (GameObject go in m_spawned)
-                if (go && go.TryGetComponent(out Container container))
-                    container.SetInUse(false);
-            Remove(m_spawned.ToArray());
-        }
+        public void Dispose() => CloseAndRemove(m_spawned.ToArray());
 
         /// <summary>A nursery at (0, 0.5, 20) stocked with the carrots, and its station.</summary>
         private NurseryStation Built(int carrots, out Inventory inventory)

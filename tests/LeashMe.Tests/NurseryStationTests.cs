@@ -18,13 +18,7 @@ namespace LeashMe.Tests
 
         public NurseryStationTests() => Host.Start();
 
-        public void Dispose()
-        {
-            foreach (GameObject go in m_spawned)
-                if (go && go.TryGetComponent(out Container container))
-                    container.SetInUse(false);
-            Remove(m_spawned.ToArray());
-        }
+        public void Dispose() => CloseAndRemove(m_spawned.ToArray());
 
         private Container Built(float x, float z, ItemDrop.ItemData food = null)
         {

@@ -51,6 +51,15 @@ namespace LeashMe.Tests
             Host.Frame();
         }
 
+        /// <summary>Closes the containers among the objects, then removes them.</summary>
+        public static void CloseAndRemove(params GameObject[] objects)
+        {
+            foreach (GameObject go in objects)
+                if (go && go.TryGetComponent(out Container container))
+                    container.SetInUse(false);
+            Remove(objects);
+        }
+
         /// <summary>Removes every creature but the local player, and every hitching post.</summary>
         public static void RemoveAnimalsAndPosts() =>
             Remove(Character.GetAllCharacters().Where(c => c != Player).Select(c => c.gameObject)
