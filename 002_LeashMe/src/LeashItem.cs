@@ -31,8 +31,8 @@ internal static class LeashItem
     // Crafting cost of each resource, per level.
     private static readonly string[] Resources = ["LeatherScraps", "WolfHairBundle", "LinenThread"];
     /// <summary>
-    /// Rows are levels 1 to 3, columns are resources in the order of Resources. The first row is
-    /// the base craft; later rows are the upgrade cost.
+    /// Rows are resources in the order of Resources, columns are levels 1 to 3. The first column is
+    /// the base craft; later columns are the upgrade cost.
     /// </summary>
     private static readonly int[][] AmountsPerLevel =
     [
@@ -109,7 +109,7 @@ internal static class LeashItem
         }
 
         // The row is found by the requirement's position in the registered recipe, so the recipe's
-        // resource order must match Resources and the columns of AmountsPerLevel.
+        // resource order must match Resources and the rows of AmountsPerLevel.
         int index = System.Array.IndexOf(resources, requirement);
         if (index < 0 || index >= AmountsPerLevel.Length)
         {
@@ -118,7 +118,7 @@ internal static class LeashItem
 
         // Levels outside 1..3 are clamped, so a quality of 0 costs like level 1 and 4 costs like
         // level 3. Example: index 1 (wolf hair) at quality 2 gives AmountsPerLevel[1][1] = 5.
-        amount = AmountsPerLevel[Mathf.Clamp(quality, 1, MaxLevel) - 1][index];
+        amount = AmountsPerLevel[index][Mathf.Clamp(quality, 1, MaxLevel) - 1];
         return true;
     }
 
@@ -139,7 +139,7 @@ internal static class LeashItem
         {
             // The recipe gets only the level 1 amounts; upgrade amounts are read back through
             // TryGetAmount.
-            config.Requirements[i] = new RequirementConfig(Resources[i], AmountsPerLevel[0][i], 1, false);
+            config.Requirements[i] = new RequirementConfig(Resources[i], AmountsPerLevel[i][0], 1, false);
         }
 
         Sprite icon = EmbeddedSprite.Load("inventory_icon_leine_256.png");

@@ -85,12 +85,13 @@ namespace LeashMe.Tests
             Host.Start();
             Recipe recipe = RecipeOf(LeashItem.PrefabName);
             Assert.Equal(("piece_workbench", 3), (recipe.m_craftingStation.name, recipe.m_minStationLevel));
-            Assert.Equal("LeatherScraps 10, WolfHairBundle 5, LinenThread 5", Costs(recipe.m_resources));
+            Assert.Equal("LeatherScraps 10, WolfHairBundle 0, LinenThread 0", Costs(recipe.m_resources));
             // Qualities 0 to 4: 0 costs like 1, 4 like 3.
-            Assert.Equal(new[] { new[] { 10, 10, 0, 0, 0 }, new[] { 5, 5, 5, 0, 0 }, new[] { 5, 5, 0, 5, 5 } },
+            Assert.Equal(new[] { new[] { 10, 10, 5, 5, 5 }, new[] { 0, 0, 5, 0, 0 }, new[] { 0, 0, 0, 5, 5 } },
                 recipe.m_resources.Select(r => Enumerable.Range(0, 5).Select(r.GetAmount).ToArray()));
             // Another recipe keeps the game's amount: the base up to quality 1, then (quality - 1) * per level.
             Assert.Equal(new[] { 10, 10, 5, 10 }, Enumerable.Range(0, 4).Select(RecipeOf("ShieldWood").m_resources[0].GetAmount));
+            Assert.DoesNotContain(Jotunn.Logger.Entries, e => e.Text.Contains("Leash recipe resources not as expected"));
 
             ItemDrop.ItemData.SharedData leash = Shared(LeashItem.PrefabName), shield = Shared("ShieldWood");
             Assert.Equal((3, 1, 0.5f, false, false), (leash.m_maxQuality, leash.m_variants, leash.m_weight, leash.m_useDurability, leash.m_canBeReparied));
