@@ -27,9 +27,10 @@ internal static class ModelIcon
         if (string.IsNullOrWhiteSpace(directory) || !visual) return;
 
         Texture2D copy = null;
+        Sprite sprite = null;
         try
         {
-            Sprite sprite = RenderManager.Instance.Render(new RenderManager.RenderRequest(visual)
+            sprite = RenderManager.Instance.Render(new RenderManager.RenderRequest(visual)
             {
                 Width = RenderSize,
                 Height = RenderSize,
@@ -67,6 +68,8 @@ internal static class ModelIcon
         finally
         {
             if (copy) UnityEngine.Object.Destroy(copy);
+            // The render is not cached, so its sprite and texture are owned here too.
+            if (sprite) { UnityEngine.Object.Destroy(sprite.texture); UnityEngine.Object.Destroy(sprite); }
         }
     }
 

@@ -25,6 +25,7 @@ namespace LeashMe
             }
 
             Texture2D square = null;
+            Sprite sprite = null;
             try
             {
                 var request = new RenderManager.RenderRequest(visual)
@@ -35,7 +36,7 @@ namespace LeashMe
                     UseCache = false,
                     ParticleSimulationTime = -1
                 };
-                var sprite = RenderManager.Instance.Render(request);
+                sprite = RenderManager.Instance.Render(request);
                 if (!sprite || sprite.texture.width != RenderSize || sprite.texture.height != RenderSize)
                 {
                     Jotunn.Logger.LogWarning($"Could not render icon {fileName}.");
@@ -62,6 +63,13 @@ namespace LeashMe
                 if (square)
                 {
                     UnityEngine.Object.Destroy(square);
+                }
+
+                // The render is not cached, so its sprite and texture are owned here too.
+                if (sprite)
+                {
+                    UnityEngine.Object.Destroy(sprite.texture);
+                    UnityEngine.Object.Destroy(sprite);
                 }
             }
         }

@@ -61,8 +61,10 @@ namespace LeashMe.Tests
             Container nursery = Built(0f, 20f);
             Inventory inventory = nursery.GetInventory();
             Assert.False(inventory.AddItem(Stack("Wood", 1)));
-            Assert.False(inventory.AddItem(Stack("Carrot", 30)));
+            ItemDrop.ItemData carrots = Stack("Carrot", 30);
+            Assert.False(inventory.AddItem(carrots));
             Assert.Equal(20, inventory.CountItems("$item_carrot"));
+            Assert.Equal(10, carrots.m_stack);
             Assert.Equal("Nursery now attracts piglets", LastMessage);
             Assert.False(inventory.AddItem(Stack("Carrot", 1)));
             Assert.False(inventory.AddItem(Stack("RawMeat", 1)));

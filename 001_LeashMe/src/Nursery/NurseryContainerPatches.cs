@@ -88,6 +88,7 @@ internal static class NurseryContainerPatches
             // inventory it goes to the first cell.
             Vector2i slot = inventory.m_inventory.Count > 0 ? inventory.m_inventory[0].m_gridPos : new Vector2i(0, 0);
             inventory.AddItem(item, allowed, slot.x, slot.y, false);
+            item.m_stack -= allowed;
         }
         // Returning false also for the partial case tells the caller the item was not fully taken,
         // so it keeps its remaining stack.
