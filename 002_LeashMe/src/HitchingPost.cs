@@ -83,7 +83,7 @@ internal class HitchingPost : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
         m_level = HitchingPostPiece.GetLevel(gameObject);
-        m_wrap = transform.Find("leatherwrap")?.gameObject;
+        m_wrap = transform.Find(HitchingPostPiece.WrapName)?.gameObject;
         // A random phase within one interval, so posts loaded together do not all check on the
         // same frame.
         m_nextCheck = Time.time + (float)s_random.NextDouble() * CheckInterval;

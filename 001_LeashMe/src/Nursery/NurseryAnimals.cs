@@ -147,7 +147,7 @@ internal static class NurseryAnimals
     {
         Species = NurseryFood.FindYoung(ai.gameObject),
         SearchTimer = UnityEngine.Random.Range(0f, SearchSeconds),
-        RememberTimer = UnityEngine.Random.Range(0f, 1f)
+        RememberTimer = UnityEngine.Random.Range(0f, RememberFirstSeconds)
     };
 
     /// <summary>A lease runs on: retried until answered, renewed while held, and dropped when the station is gone.</summary>
@@ -201,7 +201,7 @@ internal static class NurseryAnimals
             state.RenewTimer = RenewSeconds;
             // Membership is renewed together with the lease, in case the station's number or
             // generation has changed.
-            Invoke(ai, state, "LeashMe_NurseryRenew");
+            Invoke(ai, state, NurseryStation.RenewRpc);
             Remember(ai, state.Station);
         }
 
@@ -361,7 +361,7 @@ internal static class NurseryAnimals
         // Points this close to the centre are not used.
         Vector3 delta = to - state.Ground;
         delta.y = 0f;
-        float half = Utils.DistanceXZ(state.Center, state.Ground) + 0.5f;
+        float half = Utils.DistanceXZ(state.Center, state.Ground) + GapMargin;
         // Points within the centre's offset plus half a metre give a segment too short, or
         // pointing the wrong way, to test.
         if (delta.magnitude <= half) return false;
@@ -661,7 +661,7 @@ internal static class NurseryAnimals
         state.Phase = Phase.Requested;
         state.RequestTimer = RequestTimeoutSeconds;
         state.Retry = null;
-        Invoke(ai, state, "LeashMe_NurseryRequest");
+        Invoke(ai, state, NurseryStation.RequestRpc);
         return true;
     }
 
@@ -699,7 +699,7 @@ internal static class NurseryAnimals
         state.Phase = Phase.Requested;
         Confirm(ai, state);
         Remember(ai, state.Station);
-        Invoke(ai, state, "LeashMe_NurseryRenew");
+        Invoke(ai, state, NurseryStation.RenewRpc);
     }
 
     private static void Confirm(BaseAI ai, State state)

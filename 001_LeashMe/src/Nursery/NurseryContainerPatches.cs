@@ -198,7 +198,7 @@ internal static class NurseryContainerPatches
         Player player = Player.m_localPlayer;
         // Holding N keeps the areas shown for 15 seconds; otherwise a 0.5 second display is
         // refreshed on every hover call.
-        station.ShowAreas(player && player.TakeInput() && ZInput.GetKeyDown(KeyCode.N, requireNonAlternate: true) ? 15f : 0.5f);
+        station.ShowAreas(player && player.TakeInput() && ZInput.GetKeyDown(KeyCode.N, requireNonAlternate: true) ? NurseryStation.AreaKeySeconds : NurseryStation.AreaHoverSeconds);
 
         string text = station.DisplayName;
         if (__instance.m_inventory.NrOfItems() == 0)
@@ -265,12 +265,12 @@ internal static class NurseryContainerPatches
     private static bool TryGetStation(Container container, out NurseryStation station)
     {
         station = null;
-        return container.m_name == "$leashme_nursery" && container.TryGetComponent(out station);
+        return container.m_name == NurseryPiece.ContainerName && container.TryGetComponent(out station);
     }
 
     private static bool IsNursery(Inventory inventory)
     {
-        return inventory.m_name == "$leashme_nursery";
+        return inventory.m_name == NurseryPiece.ContainerName;
     }
 
     private static int Allowed(Inventory inventory, ItemDrop.ItemData item)
@@ -450,7 +450,7 @@ internal class NurseryFoodVisual : MonoBehaviour
     {
         Container container = GetComponent<Container>();
         m_inventory = container ? container.GetInventory() : null;
-        m_anchor = transform.Find("FoodAnchor");
+        m_anchor = transform.Find(NurseryPiece.FoodAnchorName);
         if (m_inventory == null || !m_anchor)
         {
             return;

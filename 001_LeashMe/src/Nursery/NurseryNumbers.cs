@@ -12,7 +12,7 @@ namespace LeashMe.Nursery;
 internal static class NurseryNumbers
 {
     public static readonly int NumberKey = "LeashMe_nurseryNumber".GetStableHashCode();
-    private static readonly int PrefabHash = "LeashMe_Nursery".GetStableHashCode();
+    private static readonly int PrefabHash = NurseryPiece.PrefabName.GetStableHashCode();
     private const string RequestRpc = "LeashMe_NurseryNumberRequest";
 
     private static HashSet<int> s_used;
@@ -51,7 +51,7 @@ internal static class NurseryNumbers
         }
 
         // The reply goes to the ZDO's owner, which stores the number on the ZDO.
-        ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), station, "LeashMe_NurseryNumber", Assign(station));
+        ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), station, NurseryStation.NumberRpc, Assign(station));
     }
 
     /// <summary>Existing ZDOs are read once. Numbers handed out after that stay taken.</summary>

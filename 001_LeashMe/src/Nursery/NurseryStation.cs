@@ -59,7 +59,7 @@ namespace LeashMe.Nursery
         return;
       }
       m_container = GetComponent<Container>();
-      m_anchor = transform.Find("FoodAnchor");
+      m_anchor = transform.Find(NurseryPiece.FoodAnchorName);
       m_nview.Register<ZDOID, long, int>(RequestRpc, RPC_Request);
       m_nview.Register<ZDOID, long, int>(RenewRpc, RPC_Renew);
       m_nview.Register<int>(NumberRpc, RPC_SetNumber);
@@ -75,7 +75,7 @@ namespace LeashMe.Nursery
       get
       {
         NurseryFood.Species species = Species;
-        return Localization.instance.Localize(species != null ? species.StationName : "$leashme_nursery");
+        return Localization.instance.Localize(species != null ? species.StationName : NurseryPiece.ContainerName);
       }
     }
 
