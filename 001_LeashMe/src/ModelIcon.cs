@@ -158,16 +158,16 @@ internal static class ModelIcon
         // No pixel had alpha above zero, so the bounds never moved.
         if (maxX < minX) return new Rect(0, 0, width, height);
 
-        // Worked example: a 100 by 60 visible box gives side 100, margin 4 and e 108, capped at
+        // Worked example: a 100 by 60 visible box gives side 100, margin 4 and edge 108, capped at
         // the texture's smaller edge.
         int side = Mathf.Max(maxX - minX + 1, maxY - minY + 1);
         int margin = Mathf.CeilToInt(side * 0.04f);
-        int e = Mathf.Min(side + 2 * margin, Mathf.Min(width, height));
+        int edge = Mathf.Min(side + 2 * margin, Mathf.Min(width, height));
 
         // Centres the square on the box, then shifts it back inside the texture rather than
         // shrinking it.
-        int x0 = Mathf.Clamp((minX + maxX + 1 - e) / 2, 0, width - e);
-        int y0 = Mathf.Clamp((minY + maxY + 1 - e) / 2, 0, height - e);
-        return new Rect(x0, y0, e, e);
+        int x0 = Mathf.Clamp((minX + maxX + 1 - edge) / 2, 0, width - edge);
+        int y0 = Mathf.Clamp((minY + maxY + 1 - edge) / 2, 0, height - edge);
+        return new Rect(x0, y0, edge, edge);
     }
 }

@@ -110,7 +110,7 @@ internal static class NurseryAnimals
         }
     }
 
-    // -------- hover (live updates, independent of the egg hover patch) --------
+    // -------- hover (live updates) --------
 
     [HarmonyPatch(typeof(Tameable), nameof(Tameable.GetHoverText))]
     [HarmonyPostfix]
@@ -133,9 +133,9 @@ internal static class NurseryAnimals
         if (station) station.ShowConnection(id);
     }
 
-    // -------- the module holds no reference of its own --------
+    // -------- per-animal state --------
 
-    /// <summary>One module instance per animal; a ConditionalWeakTable keeps the hook stateless.</summary>
+    /// <summary>One state per animal; a ConditionalWeakTable holds it without keeping the animal alive.</summary>
     private static readonly ConditionalWeakTable<BaseAI, State> s_states = new();
 
     /// <summary>
@@ -331,10 +331,10 @@ internal static class NurseryAnimals
 
         Vector3 step = Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f) * Vector3.forward
                      * UnityEngine.Random.Range(0.7f * radius, radius);
-        Vector3 picture = state.Ground + step;
+        Vector3 point = state.Ground + step;
 
-        if (!state.Station.TryGetGround(picture, state.Center.y, out float level)
-            || !TryCutToEdge(ai, state, new Vector3(picture.x, level, picture.z), out Vector3 target)
+        if (!state.Station.TryGetGround(point, state.Center.y, out float level)
+            || !TryCutToEdge(ai, state, new Vector3(point.x, level, point.z), out Vector3 target)
             || !ai.IsValidRandomMovePoint(target))
             return false;
 
@@ -467,12 +467,11 @@ internal static class NurseryAnimals
             state.RememberTimer = UnityEngine.Random.Range(RememberMinSeconds, RememberMaxSeconds);
             state.Remembered = FindRemembered(ai);
 
-            NurseryStation recheck = state.Remembered;
-            if (!recheck || recheck.InUse)
+            if (!state.Remembered || state.Remembered.InUse)
             {
                 state.RememberFailTime = 0f;
             }
-            else if (recheck.Generation != ai.m_nview.GetZDO().GetInt(NurseryStation.MemberGenerationKey))
+            else if (state.Remembered.Generation != ai.m_nview.GetZDO().GetInt(NurseryStation.MemberGenerationKey))
             {
                 // A changed generation makes the membership stale.
                 Forget(ai);
@@ -485,7 +484,7 @@ internal static class NurseryAnimals
                 state.Remembered = null;
                 state.RememberFailTime = 0f;
             }
-            else if (recheck.Species == state.Species) TryRequest(ai, state, recheck);
+            else if (state.Remembered.Species == state.Species) TryRequest(ai, state, state.Remembered);
         }
 
         // A valid remembered station blocks the free search even when this check did not request
@@ -755,7 +754,7 @@ internal static class NurseryAnimals
     private sealed class State
     {
         public NurseryFood.Species Species;
-        public bool Owned;       // set once this module has taken the animal over
+        public bool Owned;       // set once the nursery has taken the animal over
 
         public Phase Phase;
         public NurseryStation Station;

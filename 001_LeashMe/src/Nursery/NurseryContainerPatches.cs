@@ -108,11 +108,11 @@ internal static class NurseryContainerPatches
         ItemDrop.ItemData target = __instance.m_inventory.GetItemAt(pos.x, pos.y);
         // A full-stack drop onto a different item would swap the two; such swaps are refused for
         // nurseries in either direction so the food limit cannot be bypassed.
-        bool full = target != null && target != item && item.m_stack == amount
+        bool swap = target != null && target != item && item.m_stack == amount
             && (target.m_shared.m_name != item.m_shared.m_name
                 || (item.m_shared.m_maxQuality > 1 && target.m_quality != item.m_quality)
                 || target.m_shared.m_maxStackSize == 1);
-        if (!full)
+        if (!swap)
         {
             return true;
         }
@@ -131,9 +131,9 @@ internal static class NurseryContainerPatches
 
         // The weak table remembers the last filled state per inventory without keeping the
         // inventory alive, so the message only fires on the change from empty to filled or back.
-        bool isFilled = s_filled.TryGetValue(__instance, out _);
+        bool wasFilled = s_filled.TryGetValue(__instance, out _);
         bool filled = __instance.m_inventory.Count > 0;
-        if (filled == isFilled)
+        if (filled == wasFilled)
         {
             return;
         }

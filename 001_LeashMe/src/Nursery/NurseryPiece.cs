@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using Jotunn.Configs;
 using UnityEngine;
-using BaseEntity = Jotunn.Entities.CustomPiece;
-using Configs = Jotunn.Configs;
 using Managers = Jotunn.Managers;
 using Entities = Jotunn.Entities;
 
@@ -77,7 +75,7 @@ namespace LeashMe.Nursery
 
             // The piece is a clone of the base wall, so the clone's WearNTear, BoxCollider and
             // state models are the ones BuildCube reshapes below.
-            BaseEntity piece = new BaseEntity(PrefabName, BasePrefabName, nursery);
+            Entities.CustomPiece piece = new Entities.CustomPiece(PrefabName, BasePrefabName, nursery);
             if (!piece.PiecePrefab)
             {
                 Jotunn.Logger.LogError($"{BasePrefabName} not found; nursery not added.");
@@ -119,11 +117,11 @@ namespace LeashMe.Nursery
         private static bool BuildCube(GameObject prefab, GameObject floor)
         {
             Transform root = prefab.transform;
-            WearNTear wnt = prefab.GetComponent<WearNTear>();
+            WearNTear wearNTear = prefab.GetComponent<WearNTear>();
             BoxCollider collider = prefab.GetComponent<BoxCollider>();
             // Every state must exist on both the wall and the floor, because the loop below calls
             // Find on each of them without checking.
-            if (!wnt || !collider
+            if (!wearNTear || !collider
                 || States.Any(s => !root.Find(s) || !floor.transform.Find(s)))
             {
                 return false;
@@ -170,13 +168,13 @@ namespace LeashMe.Nursery
             }
 
             // The cube gets five times the health of the wall it was cloned from.
-            wnt.m_health *= 5f;
-            wnt.m_new = models[0];
-            wnt.m_worn = models[1];
-            wnt.m_broken = models[2];
+            wearNTear.m_health *= 5f;
+            wearNTear.m_new = models[0];
+            wearNTear.m_worn = models[1];
+            wearNTear.m_broken = models[2];
             // Fragment roots are cleared because the Destruction object they would come from has
             // just been removed.
-            wnt.m_fragmentRoots = null;
+            wearNTear.m_fragmentRoots = null;
 
             // Collider covers the whole cube
             collider.center = Vector3.zero;

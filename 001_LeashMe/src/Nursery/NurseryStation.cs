@@ -428,11 +428,11 @@ namespace LeashMe.Nursery
         return true;
       }
       // The marker through the workbench's CraftingStation
-      GameObject source = !s_areaSourceMissing && ZNetScene.instance
+      GameObject workbench = !s_areaSourceMissing && ZNetScene.instance
         ? ZNetScene.instance.GetPrefab(AreaSourcePrefab) : null;
-      CircleProjector source2 = source && source.TryGetComponent(out CraftingStation station)
-        && (bool)station.m_areaMarker ? station.m_areaMarker.GetComponent<CircleProjector>() : null;
-      if (!source2)
+      CircleProjector marker = workbench && workbench.TryGetComponent(out CraftingStation station)
+        && station.m_areaMarker ? station.m_areaMarker.GetComponent<CircleProjector>() : null;
+      if (!marker)
       {
         if (!s_areaSourceMissing)
         {
@@ -442,9 +442,9 @@ namespace LeashMe.Nursery
         }
         return false;
       }
-      m_pickupArea = CreateArea(source2);
-      m_breedArea = CreateArea(source2);
-      m_moveArea = CreateArea(source2);
+      m_pickupArea = CreateArea(marker);
+      m_breedArea = CreateArea(marker);
+      m_moveArea = CreateArea(marker);
       return true;
     }
 
@@ -875,15 +875,15 @@ namespace LeashMe.Nursery
     {
       List<Lease> leases = new();
       byte[] data = m_nview.GetZDO().GetByteArray(LeasesKey, null);
-      long intendedSession = SessionId();
-      if (data == null || intendedSession == 0)
+      long session = SessionId();
+      if (data == null || session == 0)
       {
         return leases;
       }
       ZPackage package = new(data);
       // Leases written under another server session or another generation count as none. A restart
       // or a restock frees every place without rewriting the data.
-      if (package.ReadLong() != intendedSession || package.ReadInt() != m_nview.GetZDO().GetInt(GenerationKey, 0))
+      if (package.ReadLong() != session || package.ReadInt() != m_nview.GetZDO().GetInt(GenerationKey, 0))
       {
         return leases;
       }
