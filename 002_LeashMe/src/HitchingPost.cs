@@ -310,7 +310,7 @@ internal class HitchingPost : MonoBehaviour, Hoverable, Interactable
     {
         var id = Id;
         var tied = CountTied();
-        var unneeded = 0;
+        var noRoom = 0;
 
         // Refills the shared list, which the CountMisfits call below also reads.
         LocalLeash.GetLinks(s_links, true);
@@ -325,7 +325,7 @@ internal class HitchingPost : MonoBehaviour, Hoverable, Interactable
             // tied and 2 have no room.
             if (tied >= MaxAnimals)
             {
-                unneeded++;
+                noRoom++;
             }
             else
             {
@@ -336,15 +336,15 @@ internal class HitchingPost : MonoBehaviour, Hoverable, Interactable
 
         // Misfits are reported ahead of lack of room; the room message only appears when every
         // animal fit.
-        var reason = CountMisfits(out var unattachedReason);
-        if (reason > 0)
+        var misfits = CountMisfits(out var reason);
+        if (misfits > 0)
         {
-            player.Message(MessageHud.MessageType.Center, unattachedReason);
+            player.Message(MessageHud.MessageType.Center, reason);
         }
-        else if (unneeded > 0)
+        else if (noRoom > 0)
         {
             player.Message(MessageHud.MessageType.Center,
-                unneeded == 1 ? "$leashme_post_no_room" : Localization.instance.Localize("$leashme_post_no_room_many", unneeded.ToString()));
+                noRoom == 1 ? "$leashme_post_no_room" : Localization.instance.Localize("$leashme_post_no_room_many", noRoom.ToString()));
         }
     }
 

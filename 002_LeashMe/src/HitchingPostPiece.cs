@@ -163,12 +163,12 @@ internal static class HitchingPostPiece
         coreWood = new Material(coreWood) { name = coreWood.name };
         coreWood.SetFloat("_RippleDistance", 0f);
 
-        var wearAndTear = prefab.GetComponent<WearNTear>();
-        if (wearAndTear && wearAndTear.m_snow)
+        var wearNTear = prefab.GetComponent<WearNTear>();
+        if (wearNTear && wearNTear.m_snow)
         {
             // The snow object is removed before the model swap, and its reference is cleared
             // further down.
-            Object.DestroyImmediate(wearAndTear.m_snow.gameObject);
+            Object.DestroyImmediate(wearNTear.m_snow.gameObject);
         }
 
         // Taken before the old collider is destroyed, so the new one can use the same layer and
@@ -217,13 +217,13 @@ internal static class HitchingPostPiece
         box.center = bounds.center;
         box.size = new Vector3(width, bounds.size.y, width);
 
-        if (wearAndTear)
+        if (wearNTear)
         {
             // One model for every wear state, since the post has no worn or broken meshes.
-            wearAndTear.m_new = visual;
-            wearAndTear.m_worn = visual;
-            wearAndTear.m_broken = visual;
-            wearAndTear.m_snow = null;
+            wearNTear.m_new = visual;
+            wearNTear.m_worn = visual;
+            wearNTear.m_broken = visual;
+            wearNTear.m_snow = null;
         }
 
         KeepBottomSnapPoint(prefab, bounds.min.y);

@@ -284,10 +284,10 @@ internal static class LeashItem
         GameObject handWrap = Object.Instantiate(attachPrefab, held, false);
 
         // Centre the hand wrap on the middle of its mesh.
-        MeshFilter sheathMesh = handWrap.GetComponentInChildren<MeshFilter>();
-        if (sheathMesh && sheathMesh.sharedMesh)
+        MeshFilter wrapFilter = handWrap.GetComponentInChildren<MeshFilter>();
+        if (wrapFilter && wrapFilter.sharedMesh)
         {
-            Vector3 pivot = sheathMesh.transform.TransformPoint(sheathMesh.sharedMesh.bounds.center);
+            Vector3 pivot = wrapFilter.transform.TransformPoint(wrapFilter.sharedMesh.bounds.center);
             // Offsets the wrap by the inverse of its mesh centre, so the centre ends up at the
             // held pivot whatever the mesh's own origin is.
             handWrap.transform.localPosition = -held.InverseTransformPoint(pivot);

@@ -470,18 +470,18 @@ namespace LeashMe
                 ClearTarget(__instance, ref canHearTarget, ref canSeeTarget);
             }
 
-            private static void ClearTarget(MonsterAI __instance, ref bool canHearTarget, ref bool canSeeTarget)
+            private static void ClearTarget(MonsterAI ai, ref bool canHearTarget, ref bool canSeeTarget)
             {
                 // A bound animal (leashed or tied) loses all targets every AI update, so it never
                 // fights.
-                if (!LeashLink.IsBound(__instance.m_nview))
+                if (!LeashLink.IsBound(ai.m_nview))
                 {
                     return;
                 }
 
-                __instance.m_targetCreature = null;
-                __instance.m_targetStatic = null;
-                __instance.m_timeSinceAttacking = 0f;
+                ai.m_targetCreature = null;
+                ai.m_targetStatic = null;
+                ai.m_timeSinceAttacking = 0f;
                 canHearTarget = false;
                 canSeeTarget = false;
             }
@@ -504,30 +504,30 @@ namespace LeashMe
                 return Limit(__instance, go, dt);
             }
 
-            private static bool Limit(BaseAI __instance, GameObject go, float dt)
+            private static bool Limit(BaseAI ai, GameObject go, float dt)
             {
-                if (!LeashLink.IsBound(__instance.m_nview))
+                if (!LeashLink.IsBound(ai.m_nview))
                 {
                     return true;
                 }
 
-                float stopDist = VanillaStopDistance + __instance.m_character.GetRadius();
-                float dist = Vector3.Distance(go.transform.position, __instance.transform.position);
+                float stopDist = VanillaStopDistance + ai.m_character.GetRadius();
+                float dist = Vector3.Distance(go.transform.position, ai.transform.position);
                 if (dist < stopDist)
                 {
-                    __instance.StopMoving();
+                    ai.StopMoving();
                     return false;
                 }
 
                 // A tied animal only stops when close and otherwise uses the game's follow. Only
                 // leashed animals get the shorter run distance.
-                if (!LeashLink.IsLeashed(__instance.m_nview))
+                if (!LeashLink.IsLeashed(ai.m_nview))
                 {
                     return true;
                 }
 
                 float runDist = Mathf.Min(VanillaRunDistance, stopDist + RunMargin);
-                __instance.MoveTo(dt, go.transform.position, 0f, dist > runDist);
+                ai.MoveTo(dt, go.transform.position, 0f, dist > runDist);
                 return false;
             }
         }

@@ -41,8 +41,7 @@ namespace LeashMe
                 return dir;
             }
 
-            List<Vector3> aways = s_aways;
-            aways.Clear();
+            s_aways.Clear();
             foreach (Handle handle in s_handles)
             {
                 if (!handle.Confirmed || !handle.Link)
@@ -55,22 +54,22 @@ namespace LeashMe
                 if (away.magnitude >= SoftLimit)
                 {
                     away.y = 0f;
-                    aways.Add(away.normalized);
+                    s_aways.Add(away.normalized);
                 }
             }
-            if (aways.Count == 0 || IsAllowed(dir, aways))
+            if (s_aways.Count == 0 || IsAllowed(dir, s_aways))
             {
                 return dir;
             }
 
             Vector3 best = Vector3.zero;
-            foreach (Vector3 away in aways)
+            foreach (Vector3 away in s_aways)
             {
                 // Each candidate removes the part that points away from one animal. The longest
                 // candidate that also points away from none of the others is kept. If none is
                 // found the result is zero, so the player stands still.
                 Vector3 alternative = dir - away * Vector3.Dot(dir, away);
-                if (alternative.sqrMagnitude > best.sqrMagnitude && IsAllowed(alternative, aways))
+                if (alternative.sqrMagnitude > best.sqrMagnitude && IsAllowed(alternative, s_aways))
                 {
                     best = alternative;
                 }

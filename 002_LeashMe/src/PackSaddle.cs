@@ -335,12 +335,12 @@ namespace LeashMe
             var restBone = mountBone ? FindRestBone(mountBone) : null;
             if (restBone)
             {
-                var world = restBone.worldToLocalMatrix * restBone.root.localToWorldMatrix *
+                var pose = restBone.worldToLocalMatrix * restBone.root.localToWorldMatrix *
                             Matrix4x4.Translate(Vector3.down * SinkDepth);
                 m_holder.transform.SetParent(mountBone, false);
-                m_holder.transform.localPosition = world.GetColumn(3);
-                m_holder.transform.localRotation = world.rotation;
-                m_holder.transform.localScale = world.lossyScale;
+                m_holder.transform.localPosition = pose.GetColumn(3);
+                m_holder.transform.localRotation = pose.rotation;
+                m_holder.transform.localScale = pose.lossyScale;
             }
             else
             {

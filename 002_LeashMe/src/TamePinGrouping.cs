@@ -40,11 +40,11 @@ internal static class TamePinGrouping
             foreach (var species in members.GroupBy(a => a.Species))
                 ExtractGroups(species.ToList(), groups, (a, b) => Near(a, b, LeaveDistance));
         }
-        var oldBlock = new Dictionary<string, int>();
+        var previousGroupOf = new Dictionary<string, int>();
         for (int g = 0; g < groups.Count; g++)
-            foreach (var a in groups[g]) oldBlock[a.Id] = g;
+            foreach (var a in groups[g]) previousGroupOf[a.Id] = g;
         bool Adjacent(Animal a, Animal b) => a.Species == b.Species
-            && Near(a, b, oldBlock.TryGetValue(a.Id, out var oa) && oldBlock.TryGetValue(b.Id, out var ob) && oa == ob
+            && Near(a, b, previousGroupOf.TryGetValue(a.Id, out var oa) && previousGroupOf.TryGetValue(b.Id, out var ob) && oa == ob
                 ? LeaveDistance
                 : JoinDistance);
         var result = new List<List<Animal>>();
@@ -185,11 +185,11 @@ internal static class TamePinGrouping
             while (current.Count > 0)
             {
                 used++;
-                var clique = new List<int>();
+                var colorClass = new List<int>();
                 foreach (var animal in current.ToList())
-                    if (!clique.Any(a => adjacent[a, animal]))
+                    if (!colorClass.Any(a => adjacent[a, animal]))
                     {
-                        clique.Add(animal);
+                        colorClass.Add(animal);
                         members.Add(animal);
                         colorOfMember.Add(used);
                         current.Remove(animal);

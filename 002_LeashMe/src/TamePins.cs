@@ -233,7 +233,7 @@ namespace LeashMe
             }
             // For example, members at x 0 and x 4 with one destroyed member give x 2, since only
             // the present members are counted.
-            return count > 0 ? sum / count : (Vector3?)null;
+            return count > 0 ? sum / count : null;
         }
     }
 }

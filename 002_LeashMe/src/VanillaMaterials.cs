@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace LeashMe
 {
-    // The pen is one model textured from placeholder materials; where the game
+    // The bundled models are textured from placeholder materials; where the game
     // already has the material, we use that rather than ship pixels of our own.
     internal static class VanillaMaterials
     {
@@ -116,13 +116,13 @@ namespace LeashMe
         {
             if (!s_moveableBlackMetal)
             {
-                Material piece = BlackMetal;
-                if (piece)
+                Material source = BlackMetal;
+                if (source)
                 {
                     // A copy is taken so that enabling the moveable flag does not change the
                     // chest's own material. Keeping the name lets later lookups by name still
                     // match.
-                    s_moveableBlackMetal = new Material(piece) { name = piece.name };
+                    s_moveableBlackMetal = new Material(source) { name = source.name };
                     s_moveableBlackMetal.SetFloat("_MoveableObject", 1f);
                     s_moveableBlackMetal.EnableKeyword("_MOVEABLEOBJECT_ON");
                 }
